@@ -164,6 +164,17 @@ namespace CslaDBA {
 
 
 			#endregion
+			#region Update
+
+		/// <summary>
+		/// Update() and Save() arrive here through DataPortal.Update.
+		/// </summary>
+		protected override void DataPortal_Update()
+		{
+			EntitySqlAdapter.UpdateEntitySet(this);
+		}
+
+			#endregion
 			#region Delete
 	
 		/// <summary>

@@ -1,0 +1,1 @@
+namespace Shop { static class Program { static void Main() { } } }
