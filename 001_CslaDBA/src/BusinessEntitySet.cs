@@ -13,7 +13,7 @@ namespace CslaDBA {
     /// the concrete subclass itself, or the casts in Update and Save fail at run time.
     /// </summary>
     [Serializable()]
-    public abstract class BusinessEntitySet<SetType, ContainingType> : BusinessListBase<BusinessEntitySet<SetType, ContainingType>, ContainingType>, IBusinessEntitySet
+    public abstract class BusinessEntitySet<SetType, ContainingType> : BusinessListBase<BusinessEntitySet<SetType, ContainingType>, ContainingType>, IBusinessEntitySet, ITypedList
     where SetType : BusinessEntitySet<SetType, ContainingType>
 		where ContainingType : BusinessEntity<ContainingType> {
 
@@ -248,5 +248,19 @@ namespace CslaDBA {
 
 		#endregion
 
+		#region Interface ITypedList
+
+		/// <summary>
+		/// Data binding asks here for the item properties it shows.
+		/// </summary>
+		PropertyDescriptorCollection ITypedList.GetItemProperties(PropertyDescriptor[] listAccessors) {
+			return EntityTypeDescriptor.GetProperties(typeof(ContainingType));
+		}
+
+		string ITypedList.GetListName(PropertyDescriptor[] listAccessors) {
+			return typeof(ContainingType).Name;
+		}
+
+		#endregion
 	}
 }

@@ -135,7 +135,7 @@ namespace CslaDBA
             prop.GetStatements.Add(returnValue);
 
             // Write setter
-            if (table.TableType == TableTypes.Table && !column.ReadOnly)
+            if (table.TableType == TableDescriptor.TType.Table && !column.ReadOnly)
             {
                 CodeMethodInvokeExpression setValue = new CodeMethodInvokeExpression();
                 setValue.Method = new CodeMethodReferenceExpression(new CodeThisReferenceExpression(), "SetValue");
@@ -159,7 +159,7 @@ namespace CslaDBA
                     // return bool for the CSLA output to compile.
                     ifStatement.Condition = new CodeBinaryOperatorExpression(
                                             setValue,
-                                            CodeBinaryOperatorType.IdentityEquality,
+                                            CodeBinaryOperatorType.ValueEquality,
                                             new CodePrimitiveExpression(true));
 
                     CodeMethodInvokeExpression propertyHasChangedInvoke = new CodeMethodInvokeExpression();
@@ -206,7 +206,7 @@ namespace CslaDBA
 
         /// <summary>
         /// Generates a public method named after the property plus SetNull; it calls SetDBNull with
-        /// the static Field member on the entity type of the column's table.
+        /// the static FieldName constant on the entity type of the column's table.
         /// </summary>
         public static CodeMemberMethod GenerateSetNullMembers(ColumnDescriptor column)
         {
@@ -219,14 +219,14 @@ namespace CslaDBA
                 "SetDBNull",
                 new CodeExpression[] { new CodePropertyReferenceExpression(
                     new CodeTypeReferenceExpression(column.Table.EntityName),
-                    column.EntityPropertyName + "Field") }));
+                    column.EntityPropertyName + "FieldName") }));
 
             return method;
         }
 
         /// <summary>
         /// Generates a public bool method named after the property plus IsNull; it returns IsDBNull
-        /// for the same static Field member.
+        /// for the same static FieldName constant.
         /// </summary>
         public static CodeMemberMethod GenerateIsNullMembers(ColumnDescriptor column)
         {
@@ -241,7 +241,7 @@ namespace CslaDBA
                 "IsDBNull",
                 new CodeExpression[] { new CodePropertyReferenceExpression(
                     new CodeTypeReferenceExpression(column.Table.EntityName),
-                    column.EntityPropertyName + "Field") })));
+                    column.EntityPropertyName + "FieldName") })));
 
             return method;
         }

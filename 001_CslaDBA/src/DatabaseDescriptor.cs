@@ -348,10 +348,9 @@ namespace CslaDBA
 		{
 			try
 			{
-				IsDirty = false;
-
 				if(FileName == null)
-					FileName = RootNamespace + ".orm";
+					FileName = Path.Combine(FolderPath, RootNamespace + ".orm");
+				IsDirty = false;
 
 				string filePath = Path.Combine(FolderPath,FileName);
 				FileStream stream = new FileStream(filePath, FileMode.Create);

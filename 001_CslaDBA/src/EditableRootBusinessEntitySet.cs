@@ -9,7 +9,7 @@ namespace CslaDBA
 	/// Collection Base class for CslaDBA business collections
 	/// </summary>
 	[Serializable]
-	public abstract class EditableRootBusinessEntitySet<ContainingType> : EditableRootListBase<ContainingType>, IEntitySet where ContainingType : BusinessEntity<ContainingType> {
+	public abstract class EditableRootBusinessEntitySet<ContainingType> : EditableRootListBase<ContainingType>, IEntitySet, ITypedList where ContainingType : BusinessEntity<ContainingType> {
 
 		//////////////////////////////////////////////////////////////////////////////////////////////
 		// Instance fields 
@@ -122,5 +122,20 @@ namespace CslaDBA
 		// Constructors 
 		//////////////////////////////////////////////////////////////////////////////////////////////
 		protected EditableRootBusinessEntitySet() {}
+
+		#region Interface ITypedList
+
+		/// <summary>
+		/// Data binding asks here for the item properties it shows.
+		/// </summary>
+		PropertyDescriptorCollection ITypedList.GetItemProperties(PropertyDescriptor[] listAccessors) {
+			return EntityTypeDescriptor.GetProperties(typeof(ContainingType));
+		}
+
+		string ITypedList.GetListName(PropertyDescriptor[] listAccessors) {
+			return typeof(ContainingType).Name;
+		}
+
+		#endregion
 	}
 }

@@ -14,7 +14,7 @@ namespace CslaDBA {
 	/// </summary>
 	[Serializable()]
 	public abstract class ReadOnlyBusinessEntitySet<SetType, ContainingType> : 
-				ReadOnlyListBase<ReadOnlyBusinessEntitySet<SetType, ContainingType>, ContainingType>, IReadOnlyBusinessEntitySet
+				ReadOnlyListBase<ReadOnlyBusinessEntitySet<SetType, ContainingType>, ContainingType>, IReadOnlyBusinessEntitySet, ITypedList
 				where SetType : ReadOnlyBusinessEntitySet<SetType, ContainingType> 
 				where ContainingType : ReadOnlyBusinessEntity<ContainingType> {
 
@@ -133,7 +133,19 @@ namespace CslaDBA {
 			#endregion
 		#endregion
 
+		#region Interface ITypedList
 
+		/// <summary>
+		/// Data binding asks here for the item properties it shows.
+		/// </summary>
+		PropertyDescriptorCollection ITypedList.GetItemProperties(PropertyDescriptor[] listAccessors) {
+			return EntityTypeDescriptor.GetProperties(typeof(ContainingType));
+		}
 
+		string ITypedList.GetListName(PropertyDescriptor[] listAccessors) {
+			return typeof(ContainingType).Name;
+		}
+
+		#endregion
 	}
 }

@@ -1,0 +1,9 @@
+namespace CslaDBA
+{
+    /// <summary>
+    /// Interface implemented by read-only Business Objects (CslaDBAFactory finds them by this name).
+    /// </summary>
+    public interface IReadOnlyBusinessEntity : IEntity
+    {
+    }
+}
