@@ -267,7 +267,9 @@ namespace CslaDBA {
 		/// <returns>true if the value is DBNull</returns>
 		protected bool IsDBNull(string index) {
 			// A missing (null) value gives false; only DBNull gives true.
-			return Convert.IsDBNull(EntityData.GetValue(index));
+			// GetValue hands DBNull back as null, so the stored value is read.
+			System.Collections.IDictionary data = EntityData.HasValueChanged(index) ? EntityData.DataDictionary : EntityData.OriginalDataDictionary;
+			return data != null && Convert.IsDBNull(data[index]);
 		}
 
 

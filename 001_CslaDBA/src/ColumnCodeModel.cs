@@ -101,6 +101,7 @@ namespace CslaDBA
             string getMethod = null;
             if (column.Type == typeof(string)) { getMethod = "GetString"; }
             else if (column.Type == typeof(int) || column.Type ==  typeof(int?)) { getMethod = "GetInt32"; }
+            else if (column.Type == typeof(long) || column.Type == typeof(long?)) { getMethod = "GetInt64"; }
             else if (column.Type == typeof(short) || column.Type == typeof(short?)) { getMethod = "GetInt16"; }
             else if (column.Type == typeof(byte) || column.Type ==  typeof(byte?)) { getMethod = "GetByte"; }
             else if (column.Type == typeof(DateTime) || column.Type ==  typeof(DateTime?)) { getMethod = "GetDateTime"; }
@@ -191,8 +192,8 @@ namespace CslaDBA
                                                 CodeBinaryOperatorType.IdentityInequality,
                                                 new CodePrimitiveExpression(null));
 
-                        CodeMethodInvokeExpression raiseEvent = new CodeMethodInvokeExpression();
-                        raiseEvent.Method = new CodeMethodReferenceExpression(new CodeThisReferenceExpression(), column.EntityPropertyName + "Changed");
+                        CodeDelegateInvokeExpression raiseEvent = new CodeDelegateInvokeExpression(
+                            new CodeEventReferenceExpression(new CodeThisReferenceExpression(), column.EntityPropertyName + "Changed"));
                         raiseEvent.Parameters.Add(new CodeThisReferenceExpression());
                         raiseEvent.Parameters.Add(new CodeObjectCreateExpression(new CodeTypeReference(typeof(EventArgs))));
                         ifStatement.TrueStatements.Add(raiseEvent);

@@ -819,6 +819,7 @@ namespace CslaDBA
         System.Data.IDbCommand cmd = db.CreateConnection().CreateCommand();
         cmd.CommandType = CommandType.Text;
         cmd.CommandText = sqlCommand;
+        cmd.Connection.Open();
         reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
       }
       catch (Exception e)
@@ -913,6 +914,7 @@ namespace CslaDBA
         System.Data.IDbCommand cmd = db.CreateConnection().CreateCommand();
         cmd.CommandType = CommandType.Text;
         cmd.CommandText = sqlCmd.Sql;
+        cmd.Connection.Open();
         reader = cmd.ExecuteReader(CommandBehavior.SchemaOnly);
       }
       catch (Exception e)
@@ -931,6 +933,7 @@ namespace CslaDBA
         System.Data.IDbCommand cmd = db.CreateConnection().CreateCommand();
         cmd.CommandType = CommandType.Text;
         cmd.CommandText = sqlCmd.Sql;
+        cmd.Connection.Open();
         reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
       }
       catch (Exception e)

@@ -356,18 +356,9 @@ namespace CslaDBA
             this._idColumnNamesAndValues = idColumnNamesAndValues;
         }
 
-        /// <summary>
-        /// The procedure call takes values only, so odd positions are kept: ("A", 1, "B", 2) gives
-        /// {1, 2}.
-        /// </summary>
         public void Fetch(IEntity entity)
         {
-            // Integer division drops a trailing unpaired name; a length of 5 gives two values.
-            object[] values = new object[this._idColumnNamesAndValues.Length / 2];
-            for(int count = 1, index = 0; count < this._idColumnNamesAndValues.Length; count += 2, index++)
-                values[index] = this._idColumnNamesAndValues[count];
-
-            EntitySqlAdapter.ExecuteSprocEntity(entity, values);
+            EntitySqlAdapter.ExecuteSprocEntity(entity, this._idColumnNamesAndValues);
         }
 
         object[] _idColumnNamesAndValues;

@@ -64,7 +64,8 @@ namespace CslaDBA
 				return _entityData;
 			}
 			set	{
-				// IEntityDTO cannot be set from outside
+				// The data portal's fetch and procedure calls hand the loaded data in here.
+				_entityData = value;
 			}
 		}
 
@@ -99,7 +100,9 @@ namespace CslaDBA
 		//////////////////////////////////////////////////////////////////////////////////////////////
 
 		protected bool IsDBNull(string index) {
-			return Convert.IsDBNull(EntityData.GetValue(index));
+			// GetValue hands DBNull back as null, so the stored value is read.
+			System.Collections.IDictionary data = EntityData.HasValueChanged(index) ? EntityData.DataDictionary : EntityData.OriginalDataDictionary;
+			return data != null && Convert.IsDBNull(data[index]);
 		}
 
 		protected void SetDBNull(string index) {
