@@ -258,9 +258,8 @@ namespace CslaDBA
 				case "smalldatetime":
 					return DbType.DateTime;
 				case "timestamp":	// depracated - applications should use rowversion
-					// The name "timestamp" maps to DbType.Time here but to byte[] in
-					// MapSqlTypeStringToCLRType, so the two results are not interchangeable.
-					return DbType.Time;
+					// A rowversion is binary, as in MapSqlTypeStringToCLRType (byte[]).
+					return DbType.Binary;
 				case "image":
 				case "binary":
 				case "varbinary":

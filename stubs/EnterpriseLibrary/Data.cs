@@ -4,10 +4,12 @@
 //   <section name="dataConfiguration" type="Microsoft.Practices.EnterpriseLibrary.Data.DatabaseSettingsHandler, EnterpriseLibrary"/>
 //   <dataConfiguration defaultDatabase="..."/>
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Transactions;
 using System.Xml;
 
 namespace Microsoft.Practices.EnterpriseLibrary.Data
@@ -82,7 +84,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
 		public virtual DataSet ExecuteDataSet(DbCommand command)
 		{
-			using (DbConnection connection = Open(command))
+			using (Open(command))
 			{
 				DbDataAdapter adapter = _factory.CreateDataAdapter();
 				adapter.SelectCommand = command;
@@ -100,14 +102,15 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
 		public virtual IDataReader ExecuteReader(DbCommand command)
 		{
-			DbConnection connection = Open(command);
+			IDisposable connection = Open(command);
 			try
 			{
-				return command.ExecuteReader(CommandBehavior.CloseConnection);
+				return command.ExecuteReader(connection == null ? CommandBehavior.Default : CommandBehavior.CloseConnection);
 			}
 			catch
 			{
-				connection.Close();
+				if (connection != null)
+					connection.Dispose();
 				throw;
 			}
 		}
@@ -125,19 +128,45 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 		}
 
 		/// <summary>Gives the command a new open connection of its own.</summary>
-		DbConnection Open(DbCommand command)
+		static readonly Dictionary<string, DbConnection> TransactionConnections = new Dictionary<string, DbConnection>();
+
+		/// <summary>
+		/// Opens a connection for the command; the caller closes it. Inside a transaction scope all
+		/// commands share one connection, which is closed when the transaction completes (null is
+		/// returned then).
+		/// </summary>
+		IDisposable Open(DbCommand command)
 		{
-			DbConnection connection = CreateConnection();
-			connection.Open();
-			command.Connection = connection;
-			return connection;
+			Transaction transaction = Transaction.Current;
+			if (transaction == null)
+			{
+				DbConnection connection = CreateConnection();
+				connection.Open();
+				command.Connection = connection;
+				return connection;
+			}
+			string key = transaction.TransactionInformation.LocalIdentifier + ConnectionString;
+			lock (TransactionConnections)
+			{
+				DbConnection connection;
+				if (!TransactionConnections.TryGetValue(key, out connection))
+				{
+					connection = CreateConnection();
+					connection.Open();
+					TransactionConnections.Add(key, connection);
+					transaction.TransactionCompleted += delegate
+					{
+						lock (TransactionConnections)
+							TransactionConnections.Remove(key);
+						connection.Dispose();
+					};
+				}
+				command.Connection = connection;
+			}
+			return null;
 		}
 	}
 
-	/// <summary>
-	/// Creates databases from the application's connectionStrings. The default one is named by
-	/// &lt;dataConfiguration defaultDatabase="..."/&gt; (section handler DatabaseSettingsHandler).
-	/// </summary>
 	public static class DatabaseFactory
 	{
 		public static Database CreateDatabase()
