@@ -11,7 +11,7 @@ using EnvDTE;
 
 namespace CslaDBAHost
 {
-    class Automation : RealProxy
+    public class Automation : RealProxy
     {
         readonly Func<string, object[], object> _answer;
 

@@ -1,8 +1,13 @@
 using System;
+using System.Collections;
+using System.ComponentModel.Design;
 using System.IO;
+using System.Resources;
 using System.Linq;
 using System.Xml.Linq;
+using CslaDBA;
 using CslaDBAHost;
+using Microsoft.Practices.RecipeFramework.Library.Services;
 using Xunit;
 
 namespace CslaDBA.Tests.Host
@@ -89,6 +94,45 @@ namespace CslaDBA.Tests.Host
 		{
 			string assembly = typeof(CslaDBAGuidancePackageInstaller.InstallerClass).Assembly.Location;
 			Assert.Contains("Installed: CslaDBAGuidancePackageInstaller.InstallerClass", Run("install", assembly));
+		}
+
+		[Fact]
+		public void ModelGeneratesTheCodeAndExcludedTablesLoseTheirFiles()
+		{
+			Run("config", Project, "Example", ConnectionString);
+			string output = Run("model", Project, ConnectionString, "Example");
+			Assert.Contains("Table SalesOrder: 5 columns, 1 foreign keys", output);
+			Assert.Contains("Procedure GetOrderCount", output);
+			Assert.Contains("<Compile Include=\"SalesOrderSet.cs\" />", File.ReadAllText(Project));
+
+			// The wizard page hands the edited model on to the same action
+			DatabaseDescriptor model = LoadModel();
+			model.TableDescriptors.FindByName("Product").IncludeInModel = false;
+			DictionaryService arguments = new DictionaryService();
+			arguments.SetValue("DatabaseDescriptor", model);
+			Program.RunAction("CslaDBA.Actions.GenerateCodeAction", Services(arguments));
+			Assert.DoesNotContain("Product.cs", File.ReadAllText(Project));
+			Assert.False(LoadModel().TableDescriptors.FindByName("Product").IncludeInModel);
+
+			Run("testcode", Project);
+			Assert.Contains("<Compile Include=\"SalesOrderTest.cs\" />", File.ReadAllText(Project));
+			Assert.DoesNotContain("ProductTest.cs", File.ReadAllText(Project));
+		}
+
+		DatabaseDescriptor LoadModel()
+		{
+			using (ResXResourceReader reader = new ResXResourceReader(Path.Combine(_folder, "Shop.resx")))
+				foreach (DictionaryEntry entry in reader)
+					return DatabaseDescriptor.Load((byte[])entry.Value);
+			return null;
+		}
+
+		IServiceProvider Services(DictionaryService arguments)
+		{
+			ServiceContainer services = new ServiceContainer();
+			services.AddService(typeof(EnvDTE.DTE), Automation.CreateDte(Project));
+			services.AddService(typeof(IDictionaryService), arguments);
+			return services;
 		}
 
 		[Fact]

@@ -13,7 +13,7 @@ namespace CslaDBA.Actions
     /// Writes test code files into the selected project for every included table and SQL command,
     /// and removes files for excluded ones.
     /// </summary>
-    class GenerateTestCodeAction : Action
+    class GenerateTestCodeAction : Microsoft.Practices.RecipeFramework.Action
     {
         string _cslaDBARessourcePath;
         Project _project;

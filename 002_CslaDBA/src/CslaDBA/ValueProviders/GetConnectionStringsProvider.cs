@@ -28,7 +28,7 @@ namespace CslaDBA.ValueProviders {
 				// instead of the host's own.
 				ExeConfigurationFileMap erp = new ExeConfigurationFileMap();
 				erp.ExeConfigFilename = config.get_FileNames(0);
-				System.Configuration.Configuration cfg = ConfigurationManager.OpenMappedExeConfiguration(erp, ConfigurationUserLevel.None);
+				System.Configuration.Configuration cfg = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(erp, ConfigurationUserLevel.None);
 
 				// The result holds the connection strings themselves, not their names; with one
 				// entry or none, null and false are returned.

@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Reflection;
+using CslaDBA;
+using Xunit;
+
+// Run against the example database behind the SQL Server stand-in: stubs/SqlServer/start.sh first.
+namespace CslaDBA.Tests.Database
+{
+	[Serializable]
+	public class Customer : BusinessEntity<Customer>
+	{
+		public Customer() { }
+		public Customer(bool asChild) : base(asChild) { }
+		public int? CustomerId { get { return GetInt32("CustomerId"); } }
+		public string Name
+		{
+			get { return GetString("Name"); }
+			set { if (SetValue("Name", value)) PropertyHasChanged("Name"); }
+		}
+		public string Email { get { return GetString("Email"); } }
+		public bool? IsActive
+		{
+			get { return GetBoolean("IsActive"); }
+			set { if (SetValue("IsActive", value)) PropertyHasChanged("IsActive"); }
+		}
+		public byte? Rating { get { return GetByte("Rating"); } }
+		public decimal? Balance { get { return GetDecimal("Balance"); } }
+		public string Notes { get { return GetString("Notes"); } }
+	}
+
+	[Serializable]
+	public class CustomerSet : BusinessEntitySet<CustomerSet, Customer> { }
+
+	[Serializable]
+	public class SalesOrder : BusinessEntity<SalesOrder> { }
+
+	[Serializable]
+	public class GetOrderCount : ReadOnlyBusinessEntity<GetOrderCount> { }
+
+	[Serializable]
+	public class GetOrdersByCustomer : ReadOnlyBusinessEntity<GetOrdersByCustomer> { }
+
+	[Serializable]
+	public class GetOrdersByCustomerSet : ReadOnlyBusinessEntitySet<GetOrdersByCustomerSet, GetOrdersByCustomer> { }
+
+	public class DatabaseTests
+	{
+		const string ConnectionString = "Data Source=127.0.0.1,14330;Initial Catalog=Example;User ID=sa;Password=example;Encrypt=false";
+		static DatabaseDescriptor _model;
+
+		// The model as the guidance package builds it, handed to EntitySqlAdapter as the generated
+		// resource would be.
+		static DatabaseDescriptor Model()
+		{
+			if (_model != null)
+				return _model;
+			DatabaseDescriptor db = new DatabaseDescriptor(ConnectionString, "Example", System.IO.Path.GetTempPath(), ".cs", typeof(Customer).Namespace, 0);
+			DatabaseDescriptorProvider.LoadTableDescriptors(db, null);
+			DatabaseDescriptorProvider.LoadStoredProcedureDescriptors(db, null);
+			SqlCommandDescriptor cmd = new SqlCommandDescriptor("CustomerOrders", db);
+			cmd.Sql = "SELECT c.[CustomerId], c.[Name], o.[OrderNo], o.[OrderDate] FROM [dbo].[Customer] c JOIN [dbo].[SalesOrder] o ON o.[CustomerId] = c.[CustomerId]";
+			db.SqlCommandDescriptors.Add(cmd);
+			DatabaseDescriptorProvider.LoadSqlCommandDescriptors(db, null);
+			FieldInfo cache = typeof(EntitySqlAdapter).GetField("_metaDataCache", BindingFlags.NonPublic | BindingFlags.Static);
+			if (cache.GetValue(null) == null)
+				cache.SetValue(null, new Dictionary<string, DatabaseDescriptor>());
+			((Dictionary<string, DatabaseDescriptor>)cache.GetValue(null))[typeof(Customer).Assembly.GetName().Name + "." + typeof(Customer).Namespace] = db;
+			return _model = db;
+		}
+
+		[Fact]
+		public void DescriptorProviderLoadsTablesKeysViewsProceduresAndCommands()
+		{
+			DatabaseDescriptor db = Model();
+			TableDescriptor customer = db.TableDescriptors.FindByName("Customer");
+			Assert.Equal(new[] { "CustomerId", "Name", "Email", "IsActive", "Rating", "Balance", "Notes" }, customer.ColumnDescriptors.Cast<ColumnDescriptor>().Select(c => c.Name));
+			Assert.True(customer.ColumnDescriptors.FindByName("CustomerId").IsPrimaryKey && customer.ColumnDescriptors.FindByName("CustomerId").IsAutoIncrement);
+			Assert.Equal("nvarchar(50)", customer.ColumnDescriptors.FindByName("Name").SqlTypeDeclaration);
+			Assert.Equal("nvarchar(max)", customer.ColumnDescriptors.FindByName("Notes").SqlTypeDeclaration);
+			Assert.True(customer.ColumnDescriptors.FindByName("Rating").CanBeNull);
+			Assert.Equal(DbType.Byte, customer.ColumnDescriptors.FindByName("Rating").DBType);
+			Assert.Equal(DbType.Currency, customer.ColumnDescriptors.FindByName("Balance").DBType);
+
+			TableDescriptor order = db.TableDescriptors.FindByName("SalesOrder");
+			Assert.Equal(2, order.PrimaryKeyColumnDescriptors.Count);
+			Assert.True(order.ColumnDescriptors.FindByName("RowVersion").IsTimestamp);
+			Assert.Equal(2, db.TableDescriptors.FindByName("OrderLine").ForeignKeyDescriptors["FK_OrderLine_SalesOrder"].Count);
+			Assert.Same(customer.ColumnDescriptors.FindByName("CustomerId"), order.ColumnDescriptors.FindByName("CustomerId").RelatedPrimaryKeyColumn);
+
+			TableDescriptor view = db.TableDescriptors.FindByName("OrderView");
+			Assert.Equal(TableDescriptor.TType.View, view.TableType);
+			Assert.Equal(2, view.ForeignKeyDescriptors["_VFK_ORDERVIEW->SALESORDER"].Count);
+
+			StoredProcedureDescriptor rows = db.StoredProcedureDescriptors.FindByName("GetOrdersByCustomer");
+			Assert.Equal("CustomerId", rows.ParameterDescriptors[0].Name);
+			Assert.True(rows.ReturnEntitySet);
+			Assert.Equal(new[] { "OrderNo", "OrderDate", "Comment" }, rows.ColumnDescriptors.Cast<ColumnDescriptor>().Select(c => c.Name));
+			StoredProcedureDescriptor count = db.StoredProcedureDescriptors.FindByName("GetOrderCount");
+			Assert.Equal(ParameterDirection.Output, count.ParameterDescriptors.FindByName("OrderCount").Direction);
+
+			TableDescriptor cmd = db.SqlCommandDescriptors.FindByName("CustomerOrders");
+			Assert.Equal(new[] { "CustomerId", "Name", "OrderNo", "OrderDate" }, cmd.ColumnDescriptors.Cast<ColumnDescriptor>().Select(c => c.Name));
+			Assert.Same(customer.ColumnDescriptors.FindByName("Name"), cmd.ColumnDescriptors.FindByName("Name").BaseColumn);
+		}
+
+		[Fact]
+		public void DatabaseSetFillsKeysAndRelationsAndWritesBack()
+		{
+			DatabaseSet set = new DatabaseSet(ConnectionString);
+			set.FillDatabaseSet(10);
+			Assert.Equal(2, set.Tables["dbo.SalesOrder"].PrimaryKey.Length);
+			Assert.Equal(2, set.Relations["FK_OrderLine_SalesOrder"].ChildColumns.Length);
+			DataTable products = set.Tables["dbo.Product"];
+			DataRow gadget = products.Rows.Find(2);
+			decimal price = (decimal)gadget["Price"] + 1;
+			gadget["Price"] = price;
+			set.Update(products);
+
+			DatabaseSet again = new DatabaseSet(ConnectionString);
+			again.FillDatabaseSet(10);
+			Assert.Equal(price, again.Tables["dbo.Product"].Rows.Find(2)["Price"]);
+		}
+
+		[Fact]
+		public void AdapterInsertsUpdatesFetchesAndDeletes()
+		{
+			Model();
+			Customer c = new Customer();
+			c.Name = "Delta";
+			c.IsActive = true;
+			EntitySqlAdapter.InsertEntity(c);
+			Assert.True(c.CustomerId > 3);
+			Assert.Equal("Delta", c.Name);
+
+			c.Name = "Delta AG";
+			EntitySqlAdapter.UpdateEntity(c);
+			Assert.Equal("Delta AG", EntitySqlAdapter.GetEntityBy<Customer>("CustomerId", c.CustomerId).Name);
+
+			EntitySqlAdapter.DeleteEntity(c);
+			Assert.Empty(EntitySqlAdapter.GetEntitySetBy<CustomerSet>("CustomerId", c.CustomerId));
+		}
+
+		[Fact]
+		public void AdapterFetchesByValuesPagesAndFollowsRelations()
+		{
+			Model();
+			Assert.Equal(new[] { "Gamma SA" }, EntitySqlAdapter.GetEntitySetBy<CustomerSet>("IsActive", false).Select(c => c.Name));
+
+			CustomerSet page = EntitySqlAdapter.GetEntitySetBy<CustomerSet>("Name", 0, 2);
+			Assert.True(page.TotalRowCount >= 3);
+			Assert.Equal(new[] { "Alpha Ltd", "Beta GmbH" }, page.Select(c => c.Name));
+
+			CustomerSet ordering = new CustomerSet();
+			EntitySqlAdapter.GetFrom<SalesOrder>(ordering);
+			Assert.Equal(new[] { "Alpha Ltd", "Beta GmbH" }, ordering.Select(c => c.Name).OrderBy(n => n));
+		}
+
+		[Fact]
+		public void AdapterCallsProceduresWithRowsAndOutputParameters()
+		{
+			Model();
+			GetOrderCount count = new GetOrderCount();
+			new EntityByExecuteSprocCriteria<GetOrderCount>("CustomerId", 1).Fetch(count);
+			Assert.Equal(2, count.EntityData.GetValue("OrderCount"));
+
+			GetOrdersByCustomerSet orders = Csla.DataPortal.Fetch<GetOrdersByCustomerSet>(new EntitySetByExecuteSprocCriteria<GetOrdersByCustomerSet>("CustomerId", 1));
+			Assert.Equal(2, orders.Count);
+		}
+
+		[Fact]
+		public void WrongSqlComesBackAsError()
+		{
+			Model();
+			Assert.Throws<SqlException>(() => EntitySqlAdapter.ExecuteEntitySetBySqlString(new CustomerSet(), "select * from [dbo].[NoSuchTable]", "Example"));
+		}
+	}
+}
