@@ -208,6 +208,8 @@ namespace CslaDBA
             string name = table.EntityName + "Test";
             EntityCode code = new EntityCode(name, project.Provider, project.RootNamespace, project.ImportedNamespaceCollection, false);
             code.FilePath = Path.Combine(projectFolder, name + project.FileType);
+            // The library's metadata caches are shared, so the generated test classes run one after another
+            code._type.CustomAttributes.Add(new CodeAttributeDeclaration("Xunit.Collection", new CodeAttributeArgument(new CodePrimitiveExpression("CslaDBA"))));
             CodeTypeReferenceExpression set = new CodeTypeReferenceExpression(table.EntitySetName);
             CodeTypeReferenceExpression assert = new CodeTypeReferenceExpression("Xunit.Assert");
             CodeVariableReferenceExpression entitySet = new CodeVariableReferenceExpression("entitySet");

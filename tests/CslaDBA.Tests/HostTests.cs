@@ -10,6 +10,8 @@ using CslaDBAHost;
 using Microsoft.Practices.RecipeFramework.Library.Services;
 using Xunit;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CslaDBA.Tests.Host
 {
 	// The recipe commands of the example host, run in-process on a fresh copy of example/Shop.

@@ -104,7 +104,7 @@ namespace CslaDBA.Tests
 
             include.PerformClick();
             Assert.False(db.TableDescriptors[0].IncludeInModel);
-            Assert.Equal(0, order.Nodes.Count);
+            Assert.Empty(order.Nodes);
 
             include.PerformClick();
             Assert.True(db.TableDescriptors[0].IncludeInModel);
