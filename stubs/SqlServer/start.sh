@@ -11,10 +11,8 @@ command -v pg_ctlcluster >/dev/null || { apt-get update -qq && apt-get install -
 read -r version cluster < <(pg_lsclusters -h | head -1 | awk '{print $1, $2}')
 pg_ctlcluster "$version" "$cluster" status >/dev/null 2>&1 || pg_ctlcluster "$version" "$cluster" start
 
-if [ -f "$here/bin/stand-in.pid" ]; then
-  kill "$(cat "$here/bin/stand-in.pid")" 2>/dev/null || true
-  rm -f "$here/bin/stand-in.pid"
-fi
+# a stand-in started earlier, from this or another checkout, holds the port
+pkill -f 'stand-in/SqlServer.dll' 2>/dev/null && sleep 1 || true
 
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
 DROP DATABASE IF EXISTS "Example" WITH (FORCE);
@@ -26,7 +24,6 @@ PGPASSWORD=example psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U example -d Example
 
 dotnet build "$here/SqlServer.csproj" -nologo -v q -o "$here/bin/stand-in" >/dev/null
 nohup dotnet "$here/bin/stand-in/SqlServer.dll" > "$here/bin/stand-in.log" 2>&1 &
-echo $! > "$here/bin/stand-in.pid"
 for i in $(seq 100); do
   if (echo > "/dev/tcp/127.0.0.1/$port") 2>/dev/null; then exit 0; fi
   sleep 0.2
