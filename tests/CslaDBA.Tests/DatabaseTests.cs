@@ -177,5 +177,24 @@ namespace CslaDBA.Tests.Database
 			Model();
 			Assert.Throws<SqlException>(() => EntitySqlAdapter.ExecuteEntitySetBySqlString(new CustomerSet(), "select * from [dbo].[NoSuchTable]", "Example"));
 		}
+
+		[Fact]
+		public void StoredProcedureDescriptorCreatesAndDropsItsProcedure()
+		{
+			// The stand-in hands the body to PostgreSQL as it is; "drop procedure" is translated.
+			StoredProcedureDescriptor sproc = new StoredProcedureDescriptor("customercount", Model());
+			sproc.Add("CREATE FUNCTION dbo.customercount(OUT \"Total\" int) LANGUAGE sql AS $$ SELECT count(*)::int FROM dbo.\"Customer\" $$");
+			sproc.Create(ConnectionString);
+			Assert.NotNull(Procedures().FindByName("customercount"));
+			sproc.Drop(ConnectionString);
+			Assert.Null(Procedures().FindByName("customercount"));
+		}
+
+		static StoredProcedureDescriptorCollection Procedures()
+		{
+			DatabaseDescriptor db = new DatabaseDescriptor(ConnectionString, "Example", System.IO.Path.GetTempPath(), ".cs", "Procedures", 0);
+			DatabaseDescriptorProvider.LoadStoredProcedureDescriptors(db, null);
+			return db.StoredProcedureDescriptors;
+		}
 	}
 }

@@ -136,5 +136,42 @@ namespace CslaDBA.Tests.Library
 				Directory.Delete(folder, true);
 			}
 		}
+
+		class Names : DatabaseDescriptorVisitor
+		{
+			public string Visited = "";
+			public override void VisitTable(TableDescriptor table) { Visited += "table " + table.Name + "; "; }
+			public override void VisitColumn(ColumnDescriptor column) { Visited += "column " + column.Name + "; "; }
+			public override void VisitSqlCmd(SqlCommandDescriptor sql) { Visited += "command " + sql.Name + "; "; }
+			public override void VisitSproc(StoredProcedureDescriptor sp) { Visited += "procedure " + sp.Name + "; "; }
+		}
+
+		[Fact]
+		public void ModelSettingsReachEveryTableAndTheVisitorSeesEveryPart()
+		{
+			DatabaseDescriptor db = new DatabaseDescriptor();
+			TableDescriptor table = new TableDescriptor("Orders", db);
+			table.TableType = TableDescriptor.TType.Table;
+			ColumnDescriptor id = new ColumnDescriptor(table);
+			id.Name = "Id";
+			table.ColumnDescriptors.Add(id);
+			TableDescriptor view = new TableDescriptor("OrderView", db);
+			view.TableType = TableDescriptor.TType.View;
+			db.TableDescriptors.Add(table);
+			db.TableDescriptors.Add(view);
+			db.SqlCommandDescriptors.Add(new SqlCommandDescriptor("Recent", db));
+			db.StoredProcedureDescriptors.Add(new StoredProcedureDescriptor("GetTotal", db));
+
+			db.IncludeAllTables = false;
+			Assert.False(table.IncludeInModel || view.IncludeInModel);
+			db.EntitySetDefaultBaseClass = TableDescriptor.EntitySetBaseClassType.EditableRootBusinessEntitySet;
+			Assert.Equal(TableDescriptor.EntitySetBaseClassType.EditableRootBusinessEntitySet, table.EntitySetBaseClass);
+			Assert.Equal(TableDescriptor.EntitySetBaseClassType.BusinessEntitySet, view.EntitySetBaseClass);
+
+			Names names = new Names();
+			db.Process(names);
+			Assert.StartsWith("table Orders; table OrderView; column Id; command Recent; ", names.Visited);
+			Assert.EndsWith("procedure GetTotal; ", names.Visited);
+		}
 	}
 }
