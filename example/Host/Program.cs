@@ -56,7 +56,8 @@ namespace CslaDBAHost
 
             ServiceContainer services = new ServiceContainer();
             IDictionaryService arguments = new DictionaryService();
-            services.AddService(typeof(DTE), Automation.CreateDte(args[1]));
+            DTE dte = Automation.CreateDte(args[1]);
+            services.AddService(typeof(DTE), dte);
             services.AddService(typeof(IDictionaryService), arguments);
             switch (args[0])
             {
@@ -68,20 +69,17 @@ namespace CslaDBAHost
                     RunAction("CslaDBA.Actions.GenerateCodeAction", services);
                     return 0;
                 case "generate":
-                    arguments.SetValue("DatabaseDescriptor", LoadModel(services));
+                    arguments.SetValue("DatabaseDescriptor", LoadModel(dte));
                     RunAction("CslaDBA.Actions.GenerateCodeAction", services);
                     return 0;
                 case "wizard":
                     return ShowWizard(services);
                 case "testcode":
-                    ProjectItem resx = ((DTE)services.GetService(typeof(DTE))).Solution.FindProjectItem(Namespace(services) + ".resx");
-                    if (resx == null)
-                        throw new ArgumentException("the project has no " + Namespace(services) + ".resx");
-                    arguments.SetValue("CslaDBARessourcePath", resx.get_FileNames(0));
+                    arguments.SetValue("CslaDBARessourcePath", Resx(dte).get_FileNames(0));
                     RunAction("CslaDBA.Actions.GenerateTestCodeAction", services);
                     return 0;
                 case "config":
-                    string config = ((DTE)services.GetService(typeof(DTE))).Solution.FindProjectItem("App.config").get_FileNames(0);
+                    string config = dte.Solution.FindProjectItem("App.config").get_FileNames(0);
                     arguments.SetValue("ConfigurationFilePath", config);
                     arguments.SetValue("ConnectionStringEntryName", Argument(args, 2));
                     arguments.SetValue("ConnectionStringEntryValue", Argument(args, 3));
@@ -95,7 +93,7 @@ namespace CslaDBAHost
                 case "rename":
                     arguments.SetValue("NewSolutionName", Argument(args, 2));
                     RunAction("CallaRel.EnterpriseLibraryGuidance.Actions.RenameSolutionAction", services);
-                    Console.WriteLine("Solution: " + ((DTE)services.GetService(typeof(DTE))).Solution.FullName);
+                    Console.WriteLine("Solution: " + dte.Solution.FullName);
                     return 0;
             }
             Console.Error.WriteLine(Usage);
@@ -136,22 +134,24 @@ namespace CslaDBAHost
                     arguments.SetValue(property.Name, property.GetValue(action, null));
         }
 
-        static string Namespace(IServiceProvider services)
+        /// <summary>The project's &lt;Namespace&gt;.resx, where GenerateCodeAction stores the model.</summary>
+        static ProjectItem Resx(DTE dte)
         {
-            DTE dte = (DTE)services.GetService(typeof(DTE));
-            return Microsoft.Practices.RecipeFramework.Library.DteHelper.GetProjectNamespace(
-                Microsoft.Practices.RecipeFramework.Library.DteHelper.GetSelectedProject(dte));
+            string name = Microsoft.Practices.RecipeFramework.Library.DteHelper.GetProjectNamespace(
+                Microsoft.Practices.RecipeFramework.Library.DteHelper.GetSelectedProject(dte)) + ".resx";
+            ProjectItem resx = dte.Solution.FindProjectItem(name);
+            if (resx == null)
+                throw new ArgumentException("the project has no " + name);
+            return resx;
         }
 
-        static DatabaseDescriptor LoadModel(IServiceProvider services)
+        static DatabaseDescriptor LoadModel(DTE dte)
         {
-            ProjectItem resx = ((DTE)services.GetService(typeof(DTE))).Solution.FindProjectItem(Namespace(services) + ".resx");
-            if (resx != null)
-                using (System.Resources.ResXResourceReader reader = new System.Resources.ResXResourceReader(resx.get_FileNames(0)))
-                    foreach (DictionaryEntry entry in reader)
-                        if ((string)entry.Key == "DatabaseDescriptor")
-                            return DatabaseDescriptor.Load((byte[])entry.Value);
-            throw new ArgumentException("no model in " + Namespace(services) + ".resx: run the model command first");
+            using (System.Resources.ResXResourceReader reader = new System.Resources.ResXResourceReader(Resx(dte).get_FileNames(0)))
+                foreach (DictionaryEntry entry in reader)
+                    if ((string)entry.Key == "DatabaseDescriptor")
+                        return DatabaseDescriptor.Load((byte[])entry.Value);
+            throw new ArgumentException("no model in the project's resx: run the model command first");
         }
 
         static void Print(DatabaseDescriptor model)
