@@ -505,7 +505,6 @@ namespace CslaDBA
 		{
 			foreach (SqlCommandDescriptor desc in SqlCommandDescriptors)
 			{
-				visitor.VisitSqlCmd(desc);
 				foreach (ColumnDescriptor cDesc in desc.ColumnDescriptors)
 					visitor.VisitColumn(cDesc);
 			}

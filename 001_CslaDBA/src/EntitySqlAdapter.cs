@@ -1031,6 +1031,7 @@ namespace CslaDBA
 			string cmdUpdate = "UPDATE " + tableDescriptor.DelimitedFullName;
 			string cmdSet = " SET ";
 			string cmdWhere = " WHERE ";
+			string cmdKeyWhere = " WHERE ";
 			string cmdSelect = "; SELECT * FROM " + tableDescriptor.DelimitedFullName;
 
 			Database db = GetDatabase( configurationConnectionString );
@@ -1038,11 +1039,17 @@ namespace CslaDBA
 
 			bool firstSetColumn = true;
 			bool firstWHERE = true;
+			bool firstKeyWHERE = true;
 			foreach ( ColumnDescriptor cd in tableDescriptor.ColumnDescriptors )
 			{
+				// A null key value is skipped; a changed non-key column that is null is set to NULL.
 				object value = GetPropertyValueFromObjectInstance( entity, cd.EntityPropertyName );
 				if ( value == null )
-					continue;
+				{
+					if ( cd.IsPrimaryKey || cd.IsTimestamp || cd.IsAutoIncrement )
+						continue;
+					value = DBNull.Value;
+				}
 
 				// A changed primary key is treated as a new row. The entity is inserted instead of
 				// updated and nothing else in this method runs.
@@ -1060,6 +1067,13 @@ namespace CslaDBA
 						cmdWhere += " AND ";
 					cmdWhere = cmdWhere + cd.DelimitedName + "=" + db.BuildParameterName( cd.Name );
 					firstWHERE = false;
+					if ( !cd.IsTimestamp )
+					{
+						if ( !firstKeyWHERE )
+							cmdKeyWhere += " AND ";
+						cmdKeyWhere = cmdKeyWhere + cd.DelimitedName + "=" + db.BuildParameterName( cd.Name );
+						firstKeyWHERE = false;
+					}
 				}
 				else
 				{
@@ -1078,9 +1092,9 @@ namespace CslaDBA
 			// Without a changed column to set or a key to filter on, no statement is sent.
 			if ( firstSetColumn || firstWHERE )
 				return;
-			// The WHERE clause is reused for the re-read, so the same parameters identify both the
-			// updated row and the row returned.
-			string cmdFinal = cmdUpdate + cmdSet + cmdWhere + cmdSelect + cmdWhere;
+			// The re-read returns the updated row by its key columns alone, since the update has
+			// changed its timestamp.
+			string cmdFinal = cmdUpdate + cmdSet + cmdWhere + cmdSelect + ( firstKeyWHERE ? cmdWhere : cmdKeyWhere );
 
 			cmd.CommandText = cmdFinal;
 			ExecuteEntityByDbCommand( entity, db, cmd );

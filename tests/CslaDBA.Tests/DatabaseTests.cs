@@ -21,7 +21,11 @@ namespace CslaDBA.Tests.Database
 			get { return GetString("Name"); }
 			set { if (SetValue("Name", value)) PropertyHasChanged("Name"); }
 		}
-		public string Email { get { return GetString("Email"); } }
+		public string Email
+		{
+			get { return GetString("Email"); }
+			set { if (SetValue("Email", value)) PropertyHasChanged("Email"); }
+		}
 		public bool? IsActive
 		{
 			get { return GetBoolean("IsActive"); }
@@ -36,7 +40,22 @@ namespace CslaDBA.Tests.Database
 	public class CustomerSet : BusinessEntitySet<CustomerSet, Customer> { }
 
 	[Serializable]
-	public class SalesOrder : BusinessEntity<SalesOrder> { }
+	public class SalesOrder : BusinessEntity<SalesOrder>
+	{
+		public int? CustomerId { get { return GetInt32("CustomerId"); } }
+		public short? OrderNo { get { return GetInt16("OrderNo"); } }
+		public DateTime? OrderDate
+		{
+			get { return GetDateTime("OrderDate"); }
+			set { if (SetValue("OrderDate", value)) PropertyHasChanged("OrderDate"); }
+		}
+		public string Comment
+		{
+			get { return GetString("Comment"); }
+			set { if (SetValue("Comment", value)) PropertyHasChanged("Comment"); }
+		}
+		public byte[] RowVersion { get { return GetBytes("RowVersion"); } }
+	}
 
 	[Serializable]
 	public class GetOrderCount : ReadOnlyBusinessEntity<GetOrderCount> { }
@@ -142,6 +161,37 @@ namespace CslaDBA.Tests.Database
 
 			EntitySqlAdapter.DeleteEntity(c);
 			Assert.Empty(EntitySqlAdapter.GetEntitySetBy<CustomerSet>("CustomerId", c.CustomerId));
+		}
+
+		[Fact]
+		public void SaveWritesAColumnSetToNull()
+		{
+			Model();
+			Customer c = new Customer();
+			c.Name = "Epsilon";
+			c.IsActive = true;
+			c.Email = "info@epsilon.example";
+			c = c.Save();
+			c.Email = null;
+			c = c.Save();
+			Assert.Null(EntitySqlAdapter.GetEntityBy<Customer>("CustomerId", c.CustomerId).Email);
+			EntitySqlAdapter.DeleteEntity(c);
+		}
+
+		[Fact]
+		public void SavingATimestampedEntityTwiceKeepsBothChangesAndTheNewTimestamp()
+		{
+			Model();
+			SalesOrder order = EntitySqlAdapter.GetEntityBy<SalesOrder>("CustomerId", 2, "OrderNo", (short)1);
+			order.Comment = "Rush, by air";
+			order = order.Save();
+			Assert.Equal(EntitySqlAdapter.GetEntityBy<SalesOrder>("CustomerId", 2, "OrderNo", (short)1).RowVersion, order.RowVersion);
+			order.OrderDate = new DateTime(2024, 3, 11);
+			order = order.Save();
+			SalesOrder fetched = EntitySqlAdapter.GetEntityBy<SalesOrder>("CustomerId", 2, "OrderNo", (short)1);
+			Assert.Equal("Rush, by air", fetched.Comment);
+			Assert.Equal(new DateTime(2024, 3, 11), fetched.OrderDate);
+			Assert.Equal(fetched.RowVersion, order.RowVersion);
 		}
 
 		[Fact]

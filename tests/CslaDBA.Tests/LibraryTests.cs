@@ -159,7 +159,11 @@ namespace CslaDBA.Tests.Library
 			view.TableType = TableDescriptor.TType.View;
 			db.TableDescriptors.Add(table);
 			db.TableDescriptors.Add(view);
-			db.SqlCommandDescriptors.Add(new SqlCommandDescriptor("Recent", db));
+			SqlCommandDescriptor recent = new SqlCommandDescriptor("Recent", db);
+			ColumnDescriptor total = new ColumnDescriptor(recent);
+			total.Name = "Total";
+			recent.ColumnDescriptors.Add(total);
+			db.SqlCommandDescriptors.Add(recent);
 			db.StoredProcedureDescriptors.Add(new StoredProcedureDescriptor("GetTotal", db));
 
 			db.IncludeAllTables = false;
@@ -170,8 +174,7 @@ namespace CslaDBA.Tests.Library
 
 			Names names = new Names();
 			db.Process(names);
-			Assert.StartsWith("table Orders; table OrderView; column Id; command Recent; ", names.Visited);
-			Assert.EndsWith("procedure GetTotal; ", names.Visited);
+			Assert.Equal("table Orders; table OrderView; column Id; command Recent; column Total; procedure GetTotal; ", names.Visited);
 		}
 	}
 }
