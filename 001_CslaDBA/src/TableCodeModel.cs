@@ -19,7 +19,7 @@ namespace CslaDBA
         {
             string entity = table.EntityName;
             bool readOnly = IsReadOnly(table);
-            EntityCode code = new EntityCode(entity, project.Provider, project.RootNamespace, project.ImportedNamespaceCollection);
+            EntityCode code = new EntityCode(entity, project.Provider, GeneratedNamespace(project), project.ImportedNamespaceCollection);
             code.FilePath = Path.Combine(project.FolderPath, entity + project.FileType);
             CodeTypeDeclaration type = code._type;
             type.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference(typeof(SerializableAttribute))));
@@ -132,7 +132,7 @@ namespace CslaDBA
         {
             string entity = table.EntityName;
             string set = table.EntitySetName;
-            EntityCode code = new EntityCode(set, project.Provider, project.RootNamespace, project.ImportedNamespaceCollection);
+            EntityCode code = new EntityCode(set, project.Provider, GeneratedNamespace(project), project.ImportedNamespaceCollection);
             code.FilePath = Path.Combine(project.FolderPath, set + project.FileType);
             CodeTypeDeclaration type = code._type;
             type.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference(typeof(SerializableAttribute))));
@@ -206,7 +206,7 @@ namespace CslaDBA
         public static EntityCode GenerateEntityTestCode(TableDescriptor table, DatabaseDescriptor project, string projectFolder)
         {
             string name = table.EntityName + "Test";
-            EntityCode code = new EntityCode(name, project.Provider, project.RootNamespace, project.ImportedNamespaceCollection, false);
+            EntityCode code = new EntityCode(name, project.Provider, GeneratedNamespace(project), project.ImportedNamespaceCollection, false);
             code.FilePath = Path.Combine(projectFolder, name + project.FileType);
             // The library's metadata caches are shared, so the generated test classes run one after another
             code._type.CustomAttributes.Add(new CodeAttributeDeclaration("Xunit.Collection", new CodeAttributeArgument(new CodePrimitiveExpression("CslaDBA"))));
@@ -248,6 +248,12 @@ namespace CslaDBA
                 getById.Statements.Add(any);
             }
             return code;
+        }
+
+        // Visual Basic puts every namespace of a project under the project's root namespace, so its code gets no namespace block of its own
+        static string GeneratedNamespace(DatabaseDescriptor project)
+        {
+            return project.IsVb ? null : project.RootNamespace;
         }
 
         static bool IsReadOnly(TableDescriptor table)

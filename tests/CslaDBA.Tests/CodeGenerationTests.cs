@@ -8,6 +8,8 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Resources;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text.RegularExpressions;
 using CslaDBA;
 using Microsoft.CSharp;
@@ -138,24 +140,29 @@ namespace CslaDBA.Tests.CodeGeneration
 			return parameters.OutputAssembly;
 		}
 
-		// Mono has no VB compiler; the dotnet SDK's vbc compiles against Mono's framework assemblies.
-		static void CompileVB(List<string> sources, params string[] references)
+		// Mono has no VB compiler; the dotnet SDK's vbc compiles against Mono's framework assemblies,
+		// as a VB project does: the output's name is its root namespace, and it embeds the resources given.
+		static string CompileVB(string rootNamespace, List<string> sources, string resources, params string[] references)
 		{
 			Match sdk = Regex.Match(Run("dotnet", "--list-sdks").Trim().Split('\n')[0], @"^(\S+) \[(.*)\]");
 			string vbc = Path.Combine(Path.Combine(sdk.Groups[2].Value, sdk.Groups[1].Value), "Roslyn/bincore/vbc.dll");
+			string output = Path.Combine(Dir, rootNamespace + ".dll");
 			List<string> args = new List<string>();
-			args.Add("\"" + vbc + "\" -nologo -noconfig -target:library -out:\"" + Path.Combine(Dir, "ShopVB.dll") + "\"");
+			args.Add("\"" + vbc + "\" -nologo -noconfig -target:library -rootnamespace:" + rootNamespace + " -out:\"" + output + "\"");
 			args.Add("-sdkpath:\"" + Path.GetDirectoryName(typeof(object).Assembly.Location) + "\"");
+			if (resources != null)
+				args.Add("-resource:\"" + resources + "\"");
 			List<string> all = new List<string>(references);
 			all.AddRange(Libraries);
 			foreach (string reference in all)
 				args.Add("-r:\"" + reference + "\"");
 			for (int i = 0; i < sources.Count; i++)
 			{
-				File.WriteAllText(Path.Combine(Dir, i + ".vb"), sources[i]);
-				args.Add("\"" + Path.Combine(Dir, i + ".vb") + "\"");
+				File.WriteAllText(Path.Combine(Dir, rootNamespace + i + ".vb"), sources[i]);
+				args.Add("\"" + Path.Combine(Dir, rootNamespace + i + ".vb") + "\"");
 			}
 			Run("dotnet", string.Join(" ", args.ToArray()));
+			return output;
 		}
 
 		static string Run(string file, string arguments)
@@ -217,19 +224,29 @@ namespace CslaDBA.Tests.CodeGeneration
 		}
 
 		[Fact]
-		public void GeneratedVisualBasicAndTestCodeCompile()
+		public void GeneratedVisualBasicBuildsUnderTheRootNamespaceAndFindsItsModel()
 		{
 			DatabaseDescriptor db = Model(".vb");
+			db.RootNamespace = "ShopVB";
 			List<string> sources = Sources(db);
+			sources.Add(TableCodeModel.GenerateEntityTestCode(db.TableDescriptors[1], db, Dir).Generate());
+			sources.Add(TableCodeModel.GenerateEntityTestCode(db.SqlCommandDescriptors[0], db, Dir).Generate());
+			// ShopVB.resx, embedded by the VB project under its root namespace
+			string resources = Path.Combine(Dir, "ShopVB.ShopVB.resources");
+			MemoryStream bytes = new MemoryStream();
+			new BinaryFormatter().Serialize(bytes, db);
+			using (ResourceWriter writer = new ResourceWriter(resources))
+				writer.AddResource("DatabaseDescriptor", bytes.ToArray());
+			Type order = Array.Find(Assembly.LoadFrom(CompileVB("ShopVB", sources, resources, XunitReferences())).GetTypes(), t => t.Name == "Order");
+			Assert.Equal(db.TableDescriptors[1].FullEntityName, order.FullName);
+			Assert.Equal("Order", EntitySqlAdapter.GetDatabaseDescriptor(order).TableDescriptors.FindByEntityType(order).Name);
+
 			// Without CSLA, with Changed events
 			DatabaseDescriptor events = Model(".vb");
 			events.RootNamespace = "ShopEvents";
 			events.IsCSLA = false;
 			events.HasPropertyChangeEvents = true;
-			sources.AddRange(Sources(events));
-			sources.Add(TableCodeModel.GenerateEntityTestCode(db.TableDescriptors[1], db, Dir).Generate());
-			sources.Add(TableCodeModel.GenerateEntityTestCode(db.SqlCommandDescriptors[0], db, Dir).Generate());
-			CompileVB(sources, XunitReferences());
+			CompileVB("ShopEvents", Sources(events), null);
 		}
 
 		[Fact]
