@@ -311,11 +311,12 @@ namespace CslaDBA
     }
 
     /// <summary>
-    /// This runs the procedure twice with dummy arguments. Strings get " " and every other type
-    /// gets 1. Output parameters are skipped. The SchemaOnly call gives the column count, and the
-    /// KeyInfo call gives the base table and base column names. It returns false only when one of
-    /// the calls throws and the policy does not rethrow. A procedure without a result set returns
-    /// true, and its output and InputOutput parameters become its columns.
+    /// This asks twice for the result schema of the procedure, without running it, with dummy
+    /// arguments. Strings get " " and every other type gets 1. Output parameters are passed without
+    /// a value. The SchemaOnly call gives the column count, and the KeyInfo call gives the base
+    /// table and base column names. It returns false only when one of the calls throws and the
+    /// policy does not rethrow. A procedure without a result set returns true, and its output and
+    /// InputOutput parameters become its columns.
     /// </summary>
     public static bool LoadStoredProcedureResultSchema(DatabaseDescriptor project, StoredProcedureDescriptor sproc)
     {
@@ -331,7 +332,10 @@ namespace CslaDBA
         {
           var p = (StoredProcedureParameterDescriptor)param;
           if (p.Direction == ParameterDirection.Output)
+          {
+            cmd.Parameters.Add(new SqlParameter("@" + p.Name, DBNull.Value) { DbType = p.DBType, Size = p.Size, Direction = ParameterDirection.Output });
             continue;
+          }
           if (TypeMapper.MapDbTypeToCLRType(p.DBType) == typeof(string))
           {
             var prm = new SqlParameter("@" + p.Name, " ");
@@ -373,7 +377,10 @@ namespace CslaDBA
         {
           var p = (StoredProcedureParameterDescriptor)param;
           if (p.Direction == ParameterDirection.Output)
+          {
+            cmd.Parameters.Add(new SqlParameter("@" + p.Name, DBNull.Value) { DbType = p.DBType, Size = p.Size, Direction = ParameterDirection.Output });
             continue;
+          }
           if (TypeMapper.MapDbTypeToCLRType(p.DBType) == typeof(string))
           {
             var prm = new SqlParameter("@" + p.Name, " ");
@@ -387,7 +394,7 @@ namespace CslaDBA
         }
         try
         {
-          reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+          reader = cmd.ExecuteReader(CommandBehavior.KeyInfo | CommandBehavior.SchemaOnly);
         }
         catch (System.Exception ex)
         {

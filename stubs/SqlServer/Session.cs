@@ -233,6 +233,14 @@ namespace SqlServerStandIn
 				w.Done(0xFF, 0x02, 0, 0);
 				return;
 			}
+			// SQL Server refuses a call that leaves out an output parameter.
+			for (int i = 0; i < modes.Length; i++)
+				if (modes[i] == 'o' && !ps.Any(p => string.Equals(p.Name.TrimStart('@'), argNames[i], StringComparison.OrdinalIgnoreCase)))
+				{
+					w.Error(201, 16, "Procedure or function '" + name + "' expects parameter '@" + argNames[i] + "', which was not supplied.");
+					w.Done(0xFF, 0x02, 0, 0);
+					return;
+				}
 			bool hasOutput = modes.Contains('o') || modes.Contains('b');
 			var args = new List<string>();
 			var call = new List<Param>();

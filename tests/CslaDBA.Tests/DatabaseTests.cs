@@ -240,6 +240,23 @@ namespace CslaDBA.Tests.Database
 			Assert.Null(Procedures().FindByName("customercount"));
 		}
 
+		[Fact]
+		public void LoadingProceduresRunsNoneOfThem()
+		{
+			StoredProcedureDescriptor sproc = new StoredProcedureDescriptor("renamecustomers", Model());
+			sproc.Add("CREATE FUNCTION dbo.renamecustomers() RETURNS TABLE(\"Name\" varchar) LANGUAGE sql AS $$ UPDATE dbo.\"Customer\" SET \"Name\" = 'Renamed' RETURNING \"Name\" $$");
+			sproc.Create(ConnectionString);
+			try
+			{
+				Assert.True(Procedures().FindByName("renamecustomers").ReturnEntitySet);
+				Assert.DoesNotContain("Renamed", EntitySqlAdapter.GetEntitySetBy<CustomerSet>("IsActive", true).Select(c => c.Name));
+			}
+			finally
+			{
+				sproc.Drop(ConnectionString);
+			}
+		}
+
 		static StoredProcedureDescriptorCollection Procedures()
 		{
 			DatabaseDescriptor db = new DatabaseDescriptor(ConnectionString, "Example", System.IO.Path.GetTempPath(), ".cs", "Procedures", 0);
