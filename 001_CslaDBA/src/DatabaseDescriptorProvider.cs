@@ -26,10 +26,12 @@ namespace CslaDBA
 
     public static void LoadColumnDescriptors(DatabaseDescriptor project, TableDescriptor table)
     {
-      // The columns are reloaded from scratch. A failing query returns early and leaves the table
-      // with no columns. PrimaryKeyColumnDescriptors is not cleared here, so loading again adds
-      // its entries a second time.
+      // The columns, primary keys and relations are reloaded from scratch. A failing query returns
+      // early and leaves the table with no columns.
       table.ColumnDescriptors.Clear();
+      table.PrimaryKeyColumnDescriptors.Clear();
+      table.ForeignKeyDescriptors.Clear();
+      table.ReferencedByForeignKeyDescriptors.Clear();
       #region Load PrimaryKeys
       string pkqry = "select COLUMN_NAME, ORDINAL_POSITION " +
         "from INFORMATION_SCHEMA.KEY_COLUMN_USAGE " +
@@ -84,7 +86,7 @@ namespace CslaDBA
         int intIndex;
         // A column name that is purely numeric, such as "2010", gets an "_" prefix so that it can
         // be used as a property name. The primary-key and auto-increment lookups below compare on
-        // this prefixed name.
+        // the column name.
         if (int.TryParse(colDescriptor.Name, out intIndex))
           colDescriptor.EntityPropertyName = "_" + colDescriptor.Name;
         // ORDINAL_POSITION starts at 1, and the descriptor ordinal starts at 0. So column 1
@@ -105,11 +107,12 @@ namespace CslaDBA
         if (!dr.IsNull("CHARACTER_MAXIMUM_LENGTH"))
         {
           colDescriptor.Size = (int)dr["CHARACTER_MAXIMUM_LENGTH"];
-          // A maximum length of -1 means a MAX type. nvarchar, varbinary and binary become
+          // A maximum length of -1 means a MAX type. nvarchar, varchar, varbinary and binary become
           // "(max)". xml, ntext, image and text are left without a size. Every other type gets its
           // length, so "nvarchar" with 50 becomes "nvarchar(50)".
           if ((int)dr["CHARACTER_MAXIMUM_LENGTH"] == -1 &&
              (colDescriptor.SqlTypeDeclaration.ToLower() == "nvarchar" ||
+             colDescriptor.SqlTypeDeclaration.ToLower() == "varchar" ||
              colDescriptor.SqlTypeDeclaration.ToLower() == "varbinary" ||
              colDescriptor.SqlTypeDeclaration.ToLower() == "binary"))
           {
@@ -145,12 +148,12 @@ namespace CslaDBA
         dbSet = project.DatabaseSet;
         // Auto-increment values come from DatabaseSet, not from the schema query. A column that is
         // missing from that set stays non-auto-increment.
-        if (dbSet.Tables[table.FullName] != null && dbSet.Tables[table.FullName].Columns[colDescriptor.EntityPropertyName] != null &&
-            dbSet.Tables[table.FullName].Columns[colDescriptor.EntityPropertyName].AutoIncrement)
+        if (dbSet.Tables[table.FullName] != null && dbSet.Tables[table.FullName].Columns[colDescriptor.Name] != null &&
+            dbSet.Tables[table.FullName].Columns[colDescriptor.Name].AutoIncrement)
         {
-          colDescriptor.IsAutoIncrement = dbSet.Tables[table.FullName].Columns[colDescriptor.EntityPropertyName].AutoIncrement;
-          colDescriptor.AutoIncrementStep = dbSet.Tables[table.FullName].Columns[colDescriptor.EntityPropertyName].AutoIncrementStep;
-          colDescriptor.AutoIncrementSeed = dbSet.Tables[table.FullName].Columns[colDescriptor.EntityPropertyName].AutoIncrementSeed;
+          colDescriptor.IsAutoIncrement = dbSet.Tables[table.FullName].Columns[colDescriptor.Name].AutoIncrement;
+          colDescriptor.AutoIncrementStep = dbSet.Tables[table.FullName].Columns[colDescriptor.Name].AutoIncrementStep;
+          colDescriptor.AutoIncrementSeed = dbSet.Tables[table.FullName].Columns[colDescriptor.Name].AutoIncrementSeed;
           table.AutoIncrementColumnDescriptors = colDescriptor;
         }
         table.ColumnDescriptors.Add(colDescriptor);
@@ -159,7 +162,7 @@ namespace CslaDBA
         // order, not the key order.
         foreach (DataRow pkrow in primaryKeySet.Tables[0].Rows)
         {
-          if (colDescriptor.EntityPropertyName == pkrow["COLUMN_NAME"].ToString())
+          if (colDescriptor.Name == pkrow["COLUMN_NAME"].ToString())
           {
             colDescriptor.IsPrimaryKey = true;
             colDescriptor.PrimaryKeySequenzNumber = int.Parse(pkrow["ORDINAL_POSITION"].ToString());
@@ -411,7 +414,6 @@ namespace CslaDBA
         for (int i = 0; i < recordcount; i++)
         {
           DataRow row = t.Rows[i];
-          sproc.SchemaName = row["BaseSchemaName"].ToString();
           string colname = row["ColumnName"].ToString();
           ColumnDescriptor colDescr = new ColumnDescriptor(sproc);
           colDescr.Name = colname;
@@ -429,14 +431,14 @@ namespace CslaDBA
           string tablename = row["BaseTableName"].ToString();
           string basecolname = row["BaseColumnName"].ToString();
 
-          if (tablename == null || tablename == string.Empty)
+          if (tablename == null || tablename == string.Empty || project.TableDescriptors.FindByName(tablename) == null)
           {
-            // It's a scalar column
+            // It's a scalar column or a column of a table outside the model
             continue;
           }
 
-          // This assumes that the base table and base column were already loaded as descriptors.
-          // LoadTableDescriptors has to run before procedures are loaded.
+          // The base column comes from the table's descriptor, so LoadTableDescriptors has to run
+          // before procedures are loaded.
           ColumnDescriptor c = project.TableDescriptors.FindByName(tablename).ColumnDescriptors.FindByName(basecolname);
           colDescr.BaseColumn = c;
           // This detection of foreignkeys is quite a hack
@@ -498,7 +500,10 @@ namespace CslaDBA
               var nwdescrcoll = new Collection<ForeignKeyDescriptor>();
               // The key sequence numbers start at 1 inside every group.
               nwdescrcoll.Add(new ForeignKeyDescriptor(colDescr, nwdescrcoll.Count + 1, cpk));
-              sproc.ForeignKeyDescriptors.Add(hackRelationName + "1", nwdescrcoll);
+              int suffix = 1;
+              while (sproc.ForeignKeyDescriptors.ContainsKey(hackRelationName + suffix))
+                suffix++;
+              sproc.ForeignKeyDescriptors.Add(hackRelationName + suffix, nwdescrcoll);
             }
             else if (addToCollection)
               descrcoll.Add(new ForeignKeyDescriptor(colDescr, descrcoll.Count + 1, cpk));
@@ -587,6 +592,7 @@ namespace CslaDBA
           coll.Add(spParam);
         }
       }
+      reader.Close();
 
       return coll;
     }
@@ -815,6 +821,7 @@ namespace CslaDBA
         table.Sql = Sql;
         LoadViewCommandReleations(project, table, Sql);
       }
+      viewSet.Close();
     }
 
     private static void LoadViewCommandReleations(DatabaseDescriptor project, TableDescriptor table, string sqlCommand)
@@ -827,7 +834,7 @@ namespace CslaDBA
         cmd.CommandType = CommandType.Text;
         cmd.CommandText = sqlCommand;
         cmd.Connection.Open();
-        reader = cmd.ExecuteReader(CommandBehavior.KeyInfo);
+        reader = cmd.ExecuteReader(CommandBehavior.KeyInfo | CommandBehavior.CloseConnection);
       }
       catch (Exception e)
       {
@@ -836,6 +843,7 @@ namespace CslaDBA
       }
 
       DataTable t = reader.GetSchemaTable();
+      reader.Close();
       foreach (DataRow row in t.Rows)
       {
         string colname = row["ColumnName"].ToString();
@@ -1048,12 +1056,12 @@ namespace CslaDBA
       else
       {
         colDescr.SqlTypeDeclaration = row["DataTypeName"].ToString().ToLower();
-          // A size of 0, -1 or 32767 is treated as unbounded. Only nvarchar gets "(max)". The
-          // other types in that case get no size. Any other size is appended, so "varchar" with
-          // size 20 becomes "varchar(20)".
-          if (colDescr.Size == 0 || colDescr.Size == -1 || colDescr.Size == 32767)
+          // A size of 0, -1, 32767 or Int32.MaxValue is treated as unbounded. nvarchar, varchar
+          // and varbinary get "(max)". The other types in that case get no size. Any other size is
+          // appended to a type that carries one, so "varchar" with size 20 becomes "varchar(20)".
+          if (colDescr.Size == 0 || colDescr.Size == -1 || colDescr.Size == 32767 || colDescr.Size == int.MaxValue)
           {
-            if (colDescr.SqlTypeDeclaration == "nvarchar")
+            if (colDescr.SqlTypeDeclaration == "nvarchar" || colDescr.SqlTypeDeclaration == "varchar" || colDescr.SqlTypeDeclaration == "varbinary")
             {
               colDescr.SqlTypeDeclaration += "(max)";
             }
@@ -1066,7 +1074,7 @@ namespace CslaDBA
             {
             }
           }
-          else
+          else if (TypeMapper.HasSize(colDescr.DBType))
           {
             colDescr.SqlTypeDeclaration = colDescr.SqlTypeDeclaration + "(" + colDescr.Size.ToString() + ")";
           }

@@ -83,6 +83,9 @@ namespace CslaDBA.Tests.Database
 			SqlCommandDescriptor cmd = new SqlCommandDescriptor("CustomerOrders", db);
 			cmd.Sql = "SELECT c.[CustomerId], c.[Name], o.[OrderNo], o.[OrderDate] FROM [dbo].[Customer] c JOIN [dbo].[SalesOrder] o ON o.[CustomerId] = c.[CustomerId]";
 			db.SqlCommandDescriptors.Add(cmd);
+			SqlCommandDescriptor computed = new SqlCommandDescriptor("ComputedColumns", db);
+			computed.Sql = "SELECT [CustomerId] + 1 AS [NextId], upper([Notes]) AS [UpperNotes] FROM [dbo].[Customer]";
+			db.SqlCommandDescriptors.Add(computed);
 			DatabaseDescriptorProvider.LoadSqlCommandDescriptors(db, null);
 			FieldInfo cache = typeof(EntitySqlAdapter).GetField("_metaDataCache", BindingFlags.NonPublic | BindingFlags.Static);
 			if (cache.GetValue(null) == null)
@@ -117,6 +120,7 @@ namespace CslaDBA.Tests.Database
 			StoredProcedureDescriptor rows = db.StoredProcedureDescriptors.FindByName("GetOrdersByCustomer");
 			Assert.Equal("CustomerId", rows.ParameterDescriptors[0].Name);
 			Assert.True(rows.ReturnEntitySet);
+			Assert.Equal("dbo.GetOrdersByCustomer", rows.FullName);
 			Assert.Equal(new[] { "OrderNo", "OrderDate", "Comment" }, rows.ColumnDescriptors.Cast<ColumnDescriptor>().Select(c => c.Name));
 			StoredProcedureDescriptor count = db.StoredProcedureDescriptors.FindByName("GetOrderCount");
 			Assert.Equal(ParameterDirection.Output, count.ParameterDescriptors.FindByName("OrderCount").Direction);
@@ -124,6 +128,19 @@ namespace CslaDBA.Tests.Database
 			TableDescriptor cmd = db.SqlCommandDescriptors.FindByName("CustomerOrders");
 			Assert.Equal(new[] { "CustomerId", "Name", "OrderNo", "OrderDate" }, cmd.ColumnDescriptors.Cast<ColumnDescriptor>().Select(c => c.Name));
 			Assert.Same(customer.ColumnDescriptors.FindByName("Name"), cmd.ColumnDescriptors.FindByName("Name").BaseColumn);
+			TableDescriptor computed = db.SqlCommandDescriptors.FindByName("ComputedColumns");
+			Assert.Equal(new[] { "int", "nvarchar(max)" }, computed.ColumnDescriptors.Cast<ColumnDescriptor>().Select(c => c.SqlTypeDeclaration));
+		}
+
+		[Fact]
+		public void ReloadingTheTablesKeepsKeysAndRelations()
+		{
+			DatabaseDescriptor db = new DatabaseDescriptor(ConnectionString, "Example", System.IO.Path.GetTempPath(), ".cs", "Reload", 0);
+			DatabaseDescriptorProvider.LoadTableDescriptors(db, null);
+			DatabaseDescriptorProvider.LoadTableDescriptors(db, null);
+			Assert.Equal(2, db.TableDescriptors.FindByName("SalesOrder").PrimaryKeyColumnDescriptors.Count);
+			Assert.Equal(2, db.TableDescriptors.FindByName("OrderLine").ForeignKeyDescriptors["FK_OrderLine_SalesOrder"].Count);
+			Assert.Equal(2, db.TableDescriptors.FindByName("OrderView").ForeignKeyDescriptors["_VFK_ORDERVIEW->SALESORDER"].Count);
 		}
 
 		[Fact]
