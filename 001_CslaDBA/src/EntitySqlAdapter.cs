@@ -198,8 +198,9 @@ namespace CslaDBA
 
 			DataSet dataSet = null;
 
-			// The cache key is the procedure name alone. Parameter values are not part of the key.
-			DataSet ds_MemoryCached = GetFromCache( sd.Name ) as DataSet; 
+			// The cache key is the procedure name with the argument names and values.
+			string cacheKey = sd.Name + "(" + string.Join( ",", columnNamesAndValues ) + ")";
+			DataSet ds_MemoryCached = GetFromCache( cacheKey ) as DataSet; 
 			if ( ds_MemoryCached != null )
 			{
 				System.Diagnostics.Debug.WriteLine( "----->ExecuteStoredProcedure" );
@@ -251,7 +252,7 @@ namespace CslaDBA
 
 				System.Diagnostics.Debug.WriteLine( "ExecuteDataSet operation time: " + opTime + " msec (" + sd.Name.ToUpper() + ")" );
 
-				AddToCache( sd.Name, ds_MemoryCached );
+				AddToCache( cacheKey, ds_MemoryCached );
 
 				int start2 = System.Environment.TickCount;
 				dataSet = ds_MemoryCached.Copy();
@@ -352,6 +353,7 @@ namespace CslaDBA
             catch (Exception ex)
             {
                 HandleException(ex, "CslaDBA Exeption Policy");
+                return;
             }
             // Only the first row of the first result table is used. With no rows, EntityData is
             // left unchanged.
@@ -376,8 +378,11 @@ namespace CslaDBA
 
             DataSet dataSet = null;
 
-            // The cache key is the command text. Parameter values added to cmd are not part of it.
-            DataSet ds_MemoryCached = GetFromCache(cmd.CommandText) as DataSet;
+            // The cache key is the command text with the names and values of its parameters.
+            string cacheKey = cmd.CommandText;
+            foreach (DbParameter parameter in cmd.Parameters)
+                cacheKey += ";" + parameter.ParameterName + "=" + parameter.Value;
+            DataSet ds_MemoryCached = GetFromCache(cacheKey) as DataSet;
             if (ds_MemoryCached != null)
             {
                 System.Diagnostics.Debug.WriteLine("----->ExecuteEntitySet");
@@ -407,7 +412,7 @@ namespace CslaDBA
 
                 System.Diagnostics.Debug.WriteLine("ExecuteDataSet operation time: " + opTime + " msec (" + cmd.CommandText.ToUpper() + ")");
 
-                AddToCache(cmd.CommandText, ds_MemoryCached);
+                AddToCache(cacheKey, ds_MemoryCached);
 
                 int start2 = System.Environment.TickCount;
                 dataSet = ds_MemoryCached.Copy();
