@@ -85,7 +85,8 @@ namespace CslaDBA
 
             if (!column.EditorBrowsable)
                 prop.CustomAttributes.Add(new CodeAttributeDeclaration("System.ComponentModel.EditorBrowsable",
-                                         new CodeAttributeArgument(new CodePrimitiveExpression(EditorBrowsableState.Never))));
+                                         new CodeAttributeArgument(new CodeFieldReferenceExpression(
+                                             new CodeTypeReferenceExpression(typeof(EditorBrowsableState)), "Never"))));
 
 
             // Write getter     

@@ -306,7 +306,7 @@ namespace CslaDBA
         public DbType DBType { 
             get { return _dbType; }
             set { _dbType = value; 
-					NotifyPropertyChanged("SqlType");}
+					NotifyPropertyChanged("DBType");}
         }
 
         [Category("Schema properties")]
@@ -365,7 +365,7 @@ namespace CslaDBA
 		Browsable(false)]
         public bool IsAliased  {
             get { 
-                return this.EntityPropertyName != this._mappingName; 
+                return this.EntityPropertyName != this._name; 
             }
         }
         

@@ -128,7 +128,7 @@ namespace CslaDBA
 
         /// <summary>
         /// Loads the assembly from a file path and keeps types implementing an interface with this
-        /// unqualified name, sorted by type name.
+        /// unqualified name, sorted by full type name.
         /// </summary>
         static Type[] GetTypes(string assemblyNameOrPath, string typeName)
         {
@@ -142,10 +142,10 @@ namespace CslaDBA
             {
                 Type ientityInterface = type.GetInterface(typeName);
 
-                // SortedList.Add throws on duplicate keys, so two matching types with the same
-                // simple name in different namespaces fail the whole call.
+                // Keyed by full name, so matching types with the same simple name in different
+                // namespaces are both kept.
                 if (ientityInterface != null)
-                        list.Add(type.Name, type);
+                        list.Add(type.FullName, type);
             }
 
             Type[] entitySetTypes = new Type[list.Count];

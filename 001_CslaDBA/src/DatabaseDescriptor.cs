@@ -153,7 +153,7 @@ namespace CslaDBA
 					}
 				}
 				_entitySetDefaultType = value;
-				NotifyPropertyChanged("EntitySetDefaultType");
+				NotifyPropertyChanged("EntitySetDefaultBaseClass");
 			}
 			get{return _entitySetDefaultType;}
 		}
@@ -217,7 +217,7 @@ namespace CslaDBA
 		{
 			set{
 				_sprocs = value;
-				NotifyPropertyChanged("StoredProcedures");
+				NotifyPropertyChanged("StoredProcedureDescriptors");
 			}
 			get
 			{ 
@@ -229,7 +229,7 @@ namespace CslaDBA
 		{
 			set{
 				_sqlCmds = value;
-				NotifyPropertyChanged("SqlCommands");
+				NotifyPropertyChanged("SqlCommandDescriptors");
 			}
 			get
 			{ 
@@ -265,8 +265,8 @@ namespace CslaDBA
 				{
 					foreach(string ep in _connectionString.Split(';'))
 					{
-						if(ep.ToLower().StartsWith("initial catalog")
-							|| ep.ToLower().StartsWith("database"))
+						if(ep.Trim().ToLower().StartsWith("initial catalog")
+							|| ep.Trim().ToLower().StartsWith("database"))
 						{
 							return ep.Substring(ep.IndexOf("=") +1);
 						}
@@ -350,13 +350,14 @@ namespace CslaDBA
 			{
 				if(FileName == null)
 					FileName = Path.Combine(FolderPath, RootNamespace + ".orm");
-				IsDirty = false;
 
 				string filePath = Path.Combine(FolderPath,FileName);
-				FileStream stream = new FileStream(filePath, FileMode.Create);
-				BinaryFormatter formatter = new BinaryFormatter();
-				formatter.Serialize(stream, this);
-				stream.Close(); 
+				using(FileStream stream = new FileStream(filePath, FileMode.Create))
+				{
+					BinaryFormatter formatter = new BinaryFormatter();
+					formatter.Serialize(stream, this);
+				}
+				IsDirty = false;
 			}
 			catch(Exception ex)
 			{
@@ -369,10 +370,11 @@ namespace CslaDBA
 			DatabaseDescriptor descr = null;
 			try
 			{
-				FileStream stream = new FileStream(filePath, FileMode.Open);
-				BinaryFormatter formatter = new BinaryFormatter();
-				descr = (DatabaseDescriptor) formatter.Deserialize(stream);
-				stream.Close(); 
+				using(FileStream stream = new FileStream(filePath, FileMode.Open))
+				{
+					BinaryFormatter formatter = new BinaryFormatter();
+					descr = (DatabaseDescriptor) formatter.Deserialize(stream);
+				}
 			}
 			catch(Exception ex)
 			{
@@ -538,6 +540,7 @@ namespace CslaDBA
 
 		// Notifications support
 
+		[field:NonSerialized]
 		public event PropertyChangedEventHandler PropertyChanged;
 		private void NotifyPropertyChanged(string name)
 		{

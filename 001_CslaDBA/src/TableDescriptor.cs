@@ -55,13 +55,13 @@ namespace CslaDBA
 		[Category("Schema properties"),Description("Table type")]
 		public TType TableType
 		{
-			set{_type = value;NotifyPropertyChanged("Type");}
+			set{_type = value;NotifyPropertyChanged("TableType");}
 			get{return _type;}
 		}
 
 		public EntitySetBaseClassType EntitySetBaseClass
 		{
-			set{_baseClassType = value;NotifyPropertyChanged("BaseClassType");}
+			set{_baseClassType = value;NotifyPropertyChanged("EntitySetBaseClass");}
 			get{return _baseClassType;}
 		}
 
@@ -105,7 +105,7 @@ namespace CslaDBA
 		public string FullName
 		{
 			get{
-				if(_schemaName!=string.Empty)
+				if(!string.IsNullOrEmpty(_schemaName))
 					return _schemaName + "." + _name;
 				else
 					return _name;
@@ -116,7 +116,7 @@ namespace CslaDBA
 		public virtual string DelimitedFullName
 		{
 			get{
-				if(_schemaName!=string.Empty)
+				if(!string.IsNullOrEmpty(_schemaName))
 					return "[" + _schemaName + "].[" + _name + "]" ;
 				else
 					return _name;
@@ -409,10 +409,11 @@ namespace CslaDBA
 				foreach(ColumnDescriptor col in ColumnDescriptors)
 					if(col.IsDirty != value)
 						col.IsDirty = value;
-				if(_databaseDescriptor.IsDirty != value)
+				if(_databaseDescriptor != null && _databaseDescriptor.IsDirty != value)
 					_databaseDescriptor.IsDirty = value;
 			}
 		}
+		[field:NonSerialized]
 		public event PropertyChangedEventHandler PropertyChanged;
 		private void NotifyPropertyChanged(string name)
 		{

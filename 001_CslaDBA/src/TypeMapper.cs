@@ -79,11 +79,11 @@ namespace CslaDBA
 					return typeof(Byte);
 				case "bigint":
 					return typeof(Int64);
-				// "float" maps to Single here, while MapSqlTypeStringToDbType maps it to
-				// DbType.Double; code converting between the two can lose precision.
+				// "float" is the 8-byte type (Double) and "real" the 4-byte one (Single).
 				case "float":
-					return typeof(Single);	
+					return typeof(Double);	
 				case "real":
+					return typeof(Single);
 				case "decimal":
 				case "money":
 				case "smallmoney":
@@ -138,8 +138,9 @@ namespace CslaDBA
 				case "bigint":
 					return typeof(Nullable<Int64>);
 				case "float":
-					return typeof(Nullable<Single>);
+					return typeof(Nullable<Double>);
 				case "real":
+					return typeof(Nullable<Single>);
 				case "decimal":
 				case "money":
 				case "smallmoney":
@@ -181,8 +182,8 @@ namespace CslaDBA
 		/// <returns>Nullable CLR type</returns>
 		public static Type MapCLRToCLRNullableType(Type type)
 		{
-			// Types not listed, such as String, byte[], Double or an already nullable type, are
-			// returned unchanged; Double is not wrapped even though it is a value type.
+			// Types not listed, such as String, byte[] or an already nullable type, are
+			// returned unchanged.
 			if (type == typeof(Int32))
 				return typeof(Nullable<Int32>);
 
@@ -197,6 +198,9 @@ namespace CslaDBA
 
 			else if (type == typeof(Single))
 				return typeof(Nullable<Single>);
+
+			else if (type == typeof(Double))
+				return typeof(Nullable<Double>);
 
 			else if (type == typeof(Decimal))
 				return typeof(Nullable<Decimal>);
@@ -298,10 +302,11 @@ namespace CslaDBA
 				case SqlDbType.BigInt:
 					return typeof(Int64);
 				case SqlDbType.Float:
+					return typeof(Double);
+				case SqlDbType.Real:
 					return typeof(Single);
 				case SqlDbType.Decimal:
 				case SqlDbType.Money:
-				case SqlDbType.Real:
 				case SqlDbType.SmallMoney:
 					return typeof(Decimal);
 				case SqlDbType.Char:
@@ -338,8 +343,7 @@ namespace CslaDBA
 		/// <returns>CLR type</returns>
 		public static Type MapDbTypeToCLRType(DbType type)
 		{
-			// Several DbTypes collapse to a narrower or signed type: SByte to Byte, UInt32 and
-			// UInt64 to Int64, Double to Single. UInt16 is not listed and throws.
+			// UInt32 widens to Int64. UInt16 is not listed and throws.
 			switch (type)
 			{
 				case DbType.Int32:
@@ -347,13 +351,16 @@ namespace CslaDBA
 				case DbType.Int16:
 					return typeof(Int16);
 				case DbType.Byte:
-				case DbType.SByte:
 					return typeof(Byte);
+				case DbType.SByte:
+					return typeof(SByte);
 				case DbType.Int64:
 				case DbType.UInt32:
-				case DbType.UInt64:
 					return typeof(Int64);
+				case DbType.UInt64:
+					return typeof(UInt64);
 				case DbType.Double:
+					return typeof(Double);
 				case DbType.Single:
 					return typeof(Single);
 				case DbType.Currency:
@@ -374,8 +381,9 @@ namespace CslaDBA
 				case DbType.Date:
 				case DbType.DateTime:
 				case DbType.DateTime2:
-				case DbType.DateTimeOffset:
 					return typeof(DateTime);
+				case DbType.DateTimeOffset:
+					return typeof(DateTimeOffset);
 				case DbType.Object:
 					return typeof(object);
 				case DbType.Guid:
@@ -489,12 +497,12 @@ namespace CslaDBA
 					return DbType.Byte;
 				case SqlDbType.BigInt:
 					return DbType.Int64;
-				case SqlDbType.Decimal:
-				// Float and Real map to Decimal here, while MapSqlTypeToCLRType maps Float to
-				// Single.
 				case SqlDbType.Float:
-				case SqlDbType.Money:
+					return DbType.Double;
 				case SqlDbType.Real:
+					return DbType.Single;
+				case SqlDbType.Decimal:
+				case SqlDbType.Money:
 				case SqlDbType.SmallMoney:
 					return DbType.Decimal;
 				case SqlDbType.Char:
@@ -531,9 +539,8 @@ namespace CslaDBA
 		/// <returns>Default initial value</returns>
 		public static object DefaultValue(DbType type)
 		{
-			// The returned object's runtime type does not always match the DbType: every numeric
-			// case returns a boxed Int32 0, and Binary returns an empty string rather than a byte
-			// array.
+			// Every numeric case returns a boxed Int32 0, which a parameter of that DbType converts;
+			// Binary returns an empty byte array.
 			switch (type)
 			{
 				case DbType.Byte:
@@ -550,8 +557,9 @@ namespace CslaDBA
 				case DbType.UInt64:
 				case DbType.VarNumeric:
 					return 0;
-				case DbType.AnsiString:
 				case DbType.Binary:
+					return new byte[0];
+				case DbType.AnsiString:
 				case DbType.String:
 				case DbType.AnsiStringFixedLength:
 				case DbType.StringFixedLength:				

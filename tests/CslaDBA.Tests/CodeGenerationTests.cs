@@ -72,6 +72,7 @@ namespace CslaDBA.Tests.CodeGeneration
 			customer.ReferencedByForeignKeyDescriptors.Add("FK_Order_Customer", relation);
 			Column(order, "Note", typeof(string), DbType.String, true);
 			Column(order, "Amount", typeof(decimal?), DbType.Decimal, true);
+			Column(order, "Weight", TypeMapper.MapSqlTypeStringToCLRNullableType("float"), TypeMapper.MapSqlTypeStringToDbType("float"), true).EditorBrowsable = false;
 			ColumnDescriptor version = Column(order, "Version", typeof(byte[]), DbType.Binary, false);
 			version.IsTimestamp = true;
 			order.TimestampColumnDescriptors = version;
@@ -84,9 +85,10 @@ namespace CslaDBA.Tests.CodeGeneration
 			db.TableDescriptors.Add(view);
 
 			SqlCommandDescriptor command = new SqlCommandDescriptor("BigOrders", db);
-			command.Sql = "select Id, Amount from [Order] where Amount > 100";
+			command.Sql = "select Id, Amount, Weight from [Order] where Amount > 100";
 			Column(command, "Id", typeof(int?), DbType.Int32, false);
 			Column(command, "Amount", typeof(decimal?), DbType.Decimal, true);
+			Column(command, "Weight", TypeMapper.MapCLRToCLRNullableType(typeof(double)), DbType.Double, true);
 			db.SqlCommandDescriptors.Add(command);
 
 			StoredProcedureDescriptor sproc = new StoredProcedureDescriptor("OrdersOfCustomer", db);
@@ -193,8 +195,11 @@ namespace CslaDBA.Tests.CodeGeneration
 			Hashtable row = new Hashtable();
 			row["Id"] = 1;
 			row["Note"] = "old";
+			row["Weight"] = 0.1;
 			order.EntityData = new EntityDTO(row);
 			Assert.False(order.IsDirty);
+			Assert.Equal((object)0.1, orderType.GetProperty("Weight").GetValue(order, null));
+			Assert.Single(orderType.GetProperty("Weight").GetCustomAttributes(typeof(EditorBrowsableAttribute), false));
 
 			orderType.GetProperty("Note").SetValue(order, "new", null);
 			Assert.True(order.IsDirty, "dirty");
@@ -208,6 +213,17 @@ namespace CslaDBA.Tests.CodeGeneration
 			// BusinessEntitySet creates its items through the generated (bool) constructor as children
 			IBindingList set = (IBindingList)Activator.CreateInstance(Shop.Value.GetType("Shop.OrderSet"));
 			Assert.True(((Csla.Core.BusinessBase)set.AddNew()).IsChild);
+		}
+
+		[Fact]
+		public void FloatAndRealMapToDoubleAndSingle()
+		{
+			Assert.Equal(typeof(double), TypeMapper.MapSqlTypeStringToCLRType("float"));
+			Assert.Equal(typeof(float?), TypeMapper.MapSqlTypeStringToCLRNullableType("real"));
+			Assert.Equal(typeof(double), TypeMapper.MapSqlTypeToCLRType(SqlDbType.Float));
+			Assert.Equal(DbType.Double, TypeMapper.MapSqlTypeToDbType(SqlDbType.Float));
+			Assert.Equal(DbType.Single, TypeMapper.MapSqlTypeToDbType(SqlDbType.Real));
+			Assert.Equal(typeof(double), TypeMapper.MapDbTypeToCLRType(DbType.Double));
 		}
 
 		[Fact]

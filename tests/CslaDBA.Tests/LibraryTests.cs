@@ -116,6 +116,10 @@ namespace CslaDBA.Tests.Library
 				db.TableDescriptors.Add(table);
 				db.HasPropertyChangeEvents = true;
 				Assert.True(db.IsDirty);
+				// a subscriber such as a form is not serialized with the model
+				int changes = 0;
+				db.PropertyChanged += (s, e) => changes++;
+				table.PropertyChanged += (s, e) => changes++;
 
 				db.Save();
 				Assert.False(db.IsDirty);
@@ -155,6 +159,11 @@ namespace CslaDBA.Tests.Library
 			ColumnDescriptor id = new ColumnDescriptor(table);
 			id.Name = "Id";
 			table.ColumnDescriptors.Add(id);
+			Assert.False(id.IsAliased);
+			id.EntityPropertyName = "OrderId";
+			Assert.True(id.IsAliased);
+			// as the property grid creates it
+			new TableDescriptor().Name = "Loose";
 			TableDescriptor view = new TableDescriptor("OrderView", db);
 			view.TableType = TableDescriptor.TType.View;
 			db.TableDescriptors.Add(table);
