@@ -860,7 +860,10 @@ namespace CslaDBA
 			foreach ( KeyValuePair<string, Collection<ForeignKeyDescriptor>> pair in fkdc )
 			{
 				if ( !firstTime )
+				{
+					colNames += ",";
 					cmdWhere += " OR (";
+				}
 				else
 					cmdWhere += "(";
 
@@ -1261,14 +1264,13 @@ namespace CslaDBA
 			// actual timestamp column name.
 			string strCommand = "select timestamp from " + DelimitIdentifier( tableName ) + " where " + whereCondition;
 			cmd.CommandText = strCommand;
-			IDataReader reader;
 			try
 			{
-				reader = db.ExecuteReader( cmd );
-
-				if ( reader.Read() )
-					obReturn = (byte[])reader[0];
-				reader.Close();
+				using ( IDataReader reader = db.ExecuteReader( cmd ) )
+				{
+					if ( reader.Read() )
+						obReturn = (byte[])reader[0];
+				}
 			}
 			catch ( Exception ex )
 			{

@@ -87,11 +87,16 @@ namespace CslaDBA.Tests.Database
 			computed.Sql = "SELECT [CustomerId] + 1 AS [NextId], upper([Notes]) AS [UpperNotes] FROM [dbo].[Customer]";
 			db.SqlCommandDescriptors.Add(computed);
 			DatabaseDescriptorProvider.LoadSqlCommandDescriptors(db, null);
+			Register(db, typeof(Customer));
+			return _model = db;
+		}
+
+		public static void Register(DatabaseDescriptor db, Type entity)
+		{
 			FieldInfo cache = typeof(EntitySqlAdapter).GetField("_metaDataCache", BindingFlags.NonPublic | BindingFlags.Static);
 			if (cache.GetValue(null) == null)
 				cache.SetValue(null, new Dictionary<string, DatabaseDescriptor>());
-			((Dictionary<string, DatabaseDescriptor>)cache.GetValue(null))[typeof(Customer).Assembly.GetName().Name + "." + typeof(Customer).Namespace] = db;
-			return _model = db;
+			((Dictionary<string, DatabaseDescriptor>)cache.GetValue(null))[entity.Assembly.GetName().Name + "." + entity.Namespace] = db;
 		}
 
 		[Fact]
@@ -279,6 +284,55 @@ namespace CslaDBA.Tests.Database
 			DatabaseDescriptor db = new DatabaseDescriptor(ConnectionString, "Example", System.IO.Path.GetTempPath(), ".cs", "Procedures", 0);
 			DatabaseDescriptorProvider.LoadStoredProcedureDescriptors(db, null);
 			return db.StoredProcedureDescriptors;
+		}
+	}
+}
+
+// A table with two foreign keys to Customer, created for the test in a model of its own.
+namespace CslaDBA.Tests.Database.Transfers
+{
+	[Serializable]
+	public class Customer : BusinessEntity<Customer>
+	{
+		public Customer() { }
+		public Customer(bool asChild) : base(asChild) { }
+		public string Name { get { return GetString("Name"); } }
+	}
+
+	[Serializable]
+	public class CustomerSet : BusinessEntitySet<CustomerSet, Customer> { }
+
+	[Serializable]
+	public class Transfer : BusinessEntity<Transfer> { }
+
+	public class TransferTests
+	{
+		static void Execute(string sql)
+		{
+			using (SqlConnection connection = new SqlConnection(CslaDBA.Tests.Host.HostTests.ConnectionString))
+			{
+				connection.Open();
+				new SqlCommand(sql, connection).ExecuteNonQuery();
+			}
+		}
+
+		[Fact]
+		public void GetFromFollowsEachForeignKeyToTheTable()
+		{
+			Execute("CREATE TABLE [dbo].[Transfer] ([TransferId] int PRIMARY KEY, [FromId] int REFERENCES [dbo].[Customer], [ToId] int REFERENCES [dbo].[Customer]); INSERT INTO [dbo].[Transfer] VALUES (1, 1, 2)");
+			try
+			{
+				DatabaseDescriptor db = new DatabaseDescriptor(CslaDBA.Tests.Host.HostTests.ConnectionString, "Example", System.IO.Path.GetTempPath(), ".cs", typeof(Transfer).Namespace, 0);
+				DatabaseDescriptorProvider.LoadTableDescriptors(db, null);
+				DatabaseTests.Register(db, typeof(Transfer));
+				CustomerSet customers = new CustomerSet();
+				EntitySqlAdapter.GetFrom<Transfer>(customers);
+				Assert.Equal(new[] { "Alpha Ltd", "Beta GmbH" }, customers.Select(c => c.Name).OrderBy(n => n));
+			}
+			finally
+			{
+				Execute("DROP TABLE [dbo].[Transfer]");
+			}
 		}
 	}
 }
