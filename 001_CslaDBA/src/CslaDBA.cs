@@ -150,9 +150,12 @@ namespace CslaDBA {
 				DataRow tableRow = tempSet.Tables["PrimaryKeyInfo"].Rows[0];
 				string sqlTableName = tableRow["TABLE_SCHEMA"].ToString() + "." + tableRow["TABLE_NAME"].ToString();
 				string constraintName = tableRow["CONSTRAINT_NAME"].ToString(); 
-				// The table must already be in the set under the name "schema.table"; an indexer
-				// miss returns null and the next line then throws.
+				// A key of a table that is not in the set is skipped one row at a time.
 				DataTable dataTable = this.Tables[sqlTableName]; 
+				if(dataTable == null) {
+					tempSet.Tables["PrimaryKeyInfo"].Rows.RemoveAt(0);
+					continue;
+				}
 				//This is the start of a set of rows for this primary key table
 				columnArray.Add(dataTable.Columns[tableRow["COLUMN_NAME"].ToString()]);
 
@@ -260,6 +263,12 @@ namespace CslaDBA {
 					string foreignKeyTableName = foreignKeyRow["FKTABLE_SCHEMA"].ToString() + "." + foreignKeyRow["FKTABLE_NAME"].ToString();
 					string foreignKeyColumnName = foreignKeyRow["FKCOLUMN_NAME"].ToString();
 					DataTable dataTable = this.Tables[foreignKeyTableName];
+					// A key between tables that are not both in the set is skipped one row at a time.
+					if(dataTable == null || this.Tables[foreignKeyRow["PKTABLE_SCHEMA"].ToString() + "." + foreignKeyRow["PKTABLE_NAME"].ToString()] == null) {
+						foreignKeyTableSet.Tables["ForeignKeyInfo"].Rows.RemoveAt(i);
+						i--;
+						continue;
+					}
 					foreignColumnArrayList.Add(dataTable.Columns[foreignKeyColumnName]);
 					foreignTableColumnArrayList.Add(dataTable.Columns[foreignKeyColumnName]);
 
@@ -267,13 +276,14 @@ namespace CslaDBA {
 					string primaryKeyColumnName = foreignKeyRow["PKCOLUMN_NAME"].ToString();
 					string primaryKeyTableContraintName = foreignKeyRow["PK_NAME"].ToString();
 					DataTable foreignKeyDataTable = this.Tables[primaryKeyTableName];
-					// The referenced key must already be added as a primary key constraint with
-					// this name. Parent columns come from that constraint, so their order follows
-					// its key order. The query pairs child columns with it by equal ordinal
-					// position.
+					// Parent columns come from the primary key constraint of this name, so their
+					// order follows its key order. The query pairs child columns with it by equal
+					// ordinal position. A key that references a unique constraint takes its
+					// parent columns from the query's rows.
 					UniqueConstraint primaryKeyTableConstraint = (UniqueConstraint)this.Tables[primaryKeyTableName].Constraints[primaryKeyTableContraintName];
-					primaryColumnArrayList.AddRange(primaryKeyTableConstraint.Columns);
-					primaryTableColumnArrayList.AddRange(primaryKeyTableConstraint.Columns);
+					DataColumn[] parentColumns = primaryKeyTableConstraint != null ? primaryKeyTableConstraint.Columns : new DataColumn[] { foreignKeyDataTable.Columns[primaryKeyColumnName] };
+					primaryColumnArrayList.AddRange(parentColumns);
+					primaryTableColumnArrayList.AddRange(parentColumns);
 					// Later rows of the same foreign key are consumed here, so each relation is
 					// added once with all its child columns.
 					for(int j=i+1; j<foreignKeyTableSet.Tables["ForeignKeyInfo"].Rows.Count; j++) {
@@ -283,6 +293,8 @@ namespace CslaDBA {
 							string fromColumnName = fKeyRow["FKCOLUMN_NAME"].ToString();
 							foreignColumnArrayList.Add(dataTable.Columns[fromColumnName]);
 							foreignTableColumnArrayList.Add(dataTable.Columns[fromColumnName]);
+							if(primaryKeyTableConstraint == null)
+								primaryTableColumnArrayList.Add(foreignKeyDataTable.Columns[fKeyRow["PKCOLUMN_NAME"].ToString()]);
 
 							foreignKeyTableSet.Tables["ForeignKeyInfo"].Rows.RemoveAt(j);
 							j--;
@@ -351,8 +363,11 @@ namespace CslaDBA {
 						// empty.
 						if(count>0)
 							sqlDataAdapter.Fill(dataTable);
-						// Adapters are cached only in this branch. Tables found from the server
-						// get their adapter on the first update.
+						// Adapters are cached only in this branch, on a connection of their own
+						// and with a command builder that derives their insert, update and delete
+						// commands. Tables found from the server get their adapter on the first update.
+						sqlCommand.Connection = new SqlConnection(ConnectionString);
+						new SqlCommandBuilder(sqlDataAdapter);
 						m_SqlAdapters[dataTable.TableName]=sqlDataAdapter;
 						dataTable.EndLoadData();
 						dataTable.EndInit();

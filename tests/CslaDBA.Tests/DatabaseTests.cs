@@ -91,6 +91,15 @@ namespace CslaDBA.Tests.Database
 			return _model = db;
 		}
 
+		public static void Execute(string sql)
+		{
+			using (SqlConnection connection = new SqlConnection(ConnectionString))
+			{
+				connection.Open();
+				new SqlCommand(sql, connection).ExecuteNonQuery();
+			}
+		}
+
 		public static void Register(DatabaseDescriptor db, Type entity)
 		{
 			FieldInfo cache = typeof(EntitySqlAdapter).GetField("_metaDataCache", BindingFlags.NonPublic | BindingFlags.Static);
@@ -164,6 +173,37 @@ namespace CslaDBA.Tests.Database
 			DatabaseSet again = new DatabaseSet(ConnectionString);
 			again.FillDatabaseSet(10);
 			Assert.Equal(price, again.Tables["dbo.Product"].Rows.Find(2)["Price"]);
+		}
+
+		[Fact]
+		public void SetRelatesAForeignKeyToAUniqueConstraint()
+		{
+			Execute("CREATE TABLE [dbo].[Region] ([RegionId] int PRIMARY KEY, [Code] varchar(10) CONSTRAINT [UQ_Region_Code] UNIQUE); CREATE TABLE [dbo].[Office] ([OfficeId] int PRIMARY KEY, [RegionCode] varchar(10) CONSTRAINT [FK_Office_Region] REFERENCES [dbo].[Region] ([Code]))");
+			try
+			{
+				DatabaseSet set = new DatabaseSet(ConnectionString);
+				set.FillDatabaseSet(10);
+				Assert.Equal("Code", set.Relations["FK_Office_Region"].ParentColumns.Single().ColumnName);
+			}
+			finally
+			{
+				Execute("DROP TABLE [dbo].[Office]; DROP TABLE [dbo].[Region]");
+			}
+		}
+
+		[Fact]
+		public void SetPreloadedWithOneTableFillsItAndWritesBack()
+		{
+			DatabaseSet set = new DatabaseSet(ConnectionString);
+			set.Tables.Add(new DataTable("dbo.Product"));
+			set.FillDatabaseSet(10);
+			DataRow widget = set.Tables["dbo.Product"].Rows.Find(1);
+			widget["Stock"] = (short)widget["Stock"] + 1;
+			set.Update(set.Tables["dbo.Product"]);
+
+			DatabaseSet again = new DatabaseSet(ConnectionString);
+			again.FillDatabaseSet(10);
+			Assert.Equal(widget["Stock"], again.Tables["dbo.Product"].Rows.Find(1)["Stock"]);
 		}
 
 		[Fact]
@@ -307,19 +347,10 @@ namespace CslaDBA.Tests.Database.Transfers
 
 	public class TransferTests
 	{
-		static void Execute(string sql)
-		{
-			using (SqlConnection connection = new SqlConnection(CslaDBA.Tests.Host.HostTests.ConnectionString))
-			{
-				connection.Open();
-				new SqlCommand(sql, connection).ExecuteNonQuery();
-			}
-		}
-
 		[Fact]
 		public void GetFromFollowsEachForeignKeyToTheTable()
 		{
-			Execute("CREATE TABLE [dbo].[Transfer] ([TransferId] int PRIMARY KEY, [FromId] int REFERENCES [dbo].[Customer], [ToId] int REFERENCES [dbo].[Customer]); INSERT INTO [dbo].[Transfer] VALUES (1, 1, 2)");
+			DatabaseTests.Execute("CREATE TABLE [dbo].[Transfer] ([TransferId] int PRIMARY KEY, [FromId] int REFERENCES [dbo].[Customer], [ToId] int REFERENCES [dbo].[Customer]); INSERT INTO [dbo].[Transfer] VALUES (1, 1, 2)");
 			try
 			{
 				DatabaseDescriptor db = new DatabaseDescriptor(CslaDBA.Tests.Host.HostTests.ConnectionString, "Example", System.IO.Path.GetTempPath(), ".cs", typeof(Transfer).Namespace, 0);
@@ -331,7 +362,7 @@ namespace CslaDBA.Tests.Database.Transfers
 			}
 			finally
 			{
-				Execute("DROP TABLE [dbo].[Transfer]");
+				DatabaseTests.Execute("DROP TABLE [dbo].[Transfer]");
 			}
 		}
 	}
