@@ -58,7 +58,7 @@ namespace CslaDBA
     public class EntitySetByInstanceValuesCriteria< EntitySetType > : CriteriaBase, IEntitySetFetchCriteria
         where EntitySetType : IEntitySet
     {
-        public EntitySetByInstanceValuesCriteria(IEntity entity) : base(entity.GetType())
+        public EntitySetByInstanceValuesCriteria(IEntity entity) : base(typeof(EntitySetType))
         {
             Type Info = entity.GetType();
             System.Reflection.PropertyInfo[] Properties = Info.GetProperties();
@@ -161,7 +161,7 @@ namespace CslaDBA
     public class EntitySetByInstanceValuesWithPagingCriteria< EntitySetType > : CriteriaBase, IEntitySetFetchCriteria
 		where EntitySetType : IEntitySet
     {
-        public EntitySetByInstanceValuesWithPagingCriteria(IEntity entity, string orderByColumnName, int pageNumber, int pageSize) : base(entity.GetType())
+        public EntitySetByInstanceValuesWithPagingCriteria(IEntity entity, string orderByColumnName, int pageNumber, int pageSize) : base(typeof(EntitySetType))
         {
             this._orderByColumnName = orderByColumnName;
 			this._pageNumber = pageNumber;

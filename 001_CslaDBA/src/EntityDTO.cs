@@ -116,9 +116,9 @@ namespace CslaDBA
 		// IDataTransferObject 
 		//////////////////////////////////////////////////////////////////////////////////////////////
 		public bool HasChanged(){
-			// The changed dictionary is dropped when the last change is reverted, so its presence
-			// means changes exist.
-			if(_valueDictionary == null)
+			// The changed dictionary is dropped when the last change is reverted, so only a
+			// present, non-empty one means changes exist.
+			if(_valueDictionary == null || _valueDictionary.Count == 0)
 				return false;
 			else
 				return true;
@@ -151,7 +151,7 @@ namespace CslaDBA
 			else // _valueDictionary != null
 			{
 				// Check if a original value exists
-				if(_originalValueDictionary.Contains(name) && CompareValue(_originalValueDictionary[name], value))
+				if(OriginalDataDictionary.Contains(name) && CompareValue(_originalValueDictionary[name], value))
 				{
 					// Setting a value back to its original drops the change and returns true.
 					if(_valueDictionary.Contains(name)) {

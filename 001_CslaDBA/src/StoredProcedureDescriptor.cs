@@ -88,9 +88,15 @@ namespace CslaDBA
 			dropcmd.Dispose();
 
 			SqlCommand cmd = new SqlCommand(Sql, conn);
-			cmd.ExecuteNonQuery();
-			cmd.Dispose();
-			conn.Close();
+			try
+			{
+				cmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				cmd.Dispose();
+				conn.Close();
+			}
 		}
 
 		public void Drop(string connectionString)
@@ -99,9 +105,15 @@ namespace CslaDBA
 			conn.Open();
 			string dropsql = "drop procedure " + this.Name;
 			SqlCommand dropcmd = new SqlCommand(dropsql, conn);
-			dropcmd.ExecuteNonQuery();
-			dropcmd.Dispose();
-			conn.Close();
+			try
+			{
+				dropcmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				dropcmd.Dispose();
+				conn.Close();
+			}
 		}
 	}
 }

@@ -26,6 +26,7 @@ namespace CslaDBA.Tests.Database
 			get { return GetString("Email"); }
 			set { if (SetValue("Email", value)) PropertyHasChanged("Email"); }
 		}
+		[EntityMember]
 		public bool? IsActive
 		{
 			get { return GetBoolean("IsActive"); }
@@ -261,6 +262,11 @@ namespace CslaDBA.Tests.Database
 		{
 			Model();
 			Assert.Equal(new[] { "Gamma SA" }, EntitySqlAdapter.GetEntitySetBy<CustomerSet>("IsActive", false).Select(c => c.Name));
+
+			Customer inactive = new Customer();
+			inactive.IsActive = false;
+			Assert.Equal(new[] { "Gamma SA" }, ((CustomerSet)Csla.DataPortal.Fetch(new EntitySetByInstanceValuesCriteria<CustomerSet>(inactive))).Select(c => c.Name));
+			Assert.Equal(new[] { "Gamma SA" }, ((CustomerSet)Csla.DataPortal.Fetch(new EntitySetByInstanceValuesWithPagingCriteria<CustomerSet>(inactive, "Name", 0, 2))).Select(c => c.Name));
 
 			CustomerSet page = EntitySqlAdapter.GetEntitySetBy<CustomerSet>("Name", 0, 2);
 			Assert.True(page.TotalRowCount >= 3);

@@ -73,6 +73,13 @@ namespace CslaDBA.Tests.Library
 			EntityDTO copy = (EntityDTO)((EntityDTO)p.EntityData).Clone();
 			p.Name = "Cy";
 			Assert.Equal("Bob", copy.GetValue("Name"));
+
+			// An entity fetched without a row has an empty change dictionary.
+			EntityDTO empty = new EntityDTO();
+			empty.DataDictionary.Clear();
+			Assert.False(empty.HasChanged());
+			Assert.True(empty.SetValue("Name", "Dan"));
+			Assert.True(empty.HasValueChanged("Name"));
 		}
 
 		[Fact]
