@@ -98,11 +98,14 @@ namespace CslaDBAHost
                     case "get_FullName": return solutionFile;
                     case "get_Properties": return properties("Path", solutionFile);
                     case "FindProjectItem":
+                        // by file name, or by full path
                         XElement element = xml.Root.Elements("ItemGroup").Elements()
-                            .FirstOrDefault(e => string.Equals(Path.GetFileName((string)e.Attribute("Include") ?? ""), (string)args[0], StringComparison.OrdinalIgnoreCase));
+                            .FirstOrDefault(e => string.Equals(Path.IsPathRooted((string)args[0]) ? Path.Combine(folder, (string)e.Attribute("Include") ?? "")
+                                : Path.GetFileName((string)e.Attribute("Include") ?? ""), (string)args[0], StringComparison.OrdinalIgnoreCase));
                         return element == null ? null : item(element);
                     case "SaveAs":
-                        File.Copy(solutionFile, (string)args[0], true);
+                        if (Path.GetFullPath((string)args[0]) != solutionFile)
+                            File.Copy(solutionFile, (string)args[0], true);
                         solutionFile = (string)args[0];
                         return null;
                 }

@@ -81,6 +81,9 @@ namespace CslaDBA.Tests.Host
 			Assert.Contains("Key file path: ..\\Shop.snk", output);
 			Assert.Contains("Post-build command: COPY /Y \"$(TargetPath)\" \"/opt/lib\"", output);
 			Assert.Contains("Key file path: " + Environment.NewLine, Run("values", Project));
+
+			File.WriteAllText(Project, File.ReadAllText(Project).Replace("<None Include=\"App.config\" />", ""));
+			Assert.Contains("Connection strings: the configuration file has fewer than two", Run("values", Project));
 		}
 
 		[Fact]
@@ -89,6 +92,8 @@ namespace CslaDBA.Tests.Host
 			Run("rename", Project, "Store.sln");
 			Assert.True(File.Exists(Path.Combine(_folder, "Store.sln")));
 			Assert.False(File.Exists(Path.Combine(_folder, "Shop.sln")));
+			Run("rename", Project, "Store.sln");
+			Assert.True(File.Exists(Path.Combine(_folder, "Store.sln")));
 		}
 
 		[Fact]

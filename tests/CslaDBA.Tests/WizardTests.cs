@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using CslaDBA;
 using CslaDBA.CustomWizardPages;
@@ -97,6 +98,7 @@ namespace CslaDBA.Tests
         public void IncludeMenuItemTogglesIncludeInModelAndRebuildsTheNode()
         {
             DatabaseDescriptor db = Model();
+            db.TableDescriptors[1].IncludeInModel = false;
             TableTreeView tree = new TableTreeView();
             tree.DBDescriptor = db;
             TreeNode order = tree.Nodes[0].Nodes[0].Nodes[0];
@@ -110,6 +112,11 @@ namespace CslaDBA.Tests
             Assert.True(db.TableDescriptors[0].IncludeInModel);
             Assert.True(include.Checked);
             Assert.Equal(new[] { "CslaDBACode", "Columns" }, new[] { order.Nodes[0].Text, order.Nodes[1].Text });
+
+            TreeNode view = tree.Nodes[0].Nodes[1].Nodes[0];
+            view.ContextMenu.MenuItems[0].PerformClick();
+            Assert.True(db.TableDescriptors[1].IncludeInModel);
+            Assert.Equal(new[] { "CslaDBACode", "Columns" }, view.Nodes.Cast<TreeNode>().Select(n => n.Text));
         }
 
         [Fact]

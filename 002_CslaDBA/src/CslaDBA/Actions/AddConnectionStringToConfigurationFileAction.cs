@@ -59,9 +59,9 @@ namespace CslaDBA.Actions
                 {
                     // An existing entry's provider name overrides the ProviderName input.
                     ProviderName = config.ConnectionStrings.ConnectionStrings[i].ProviderName;
-                    // Removing while indexing forward skips the entry that moves into slot i;
-                    // duplicates that differ only by case may then survive.
                     config.ConnectionStrings.ConnectionStrings.Remove(config.ConnectionStrings.ConnectionStrings[i].Name);
+                    // The entry that moves into slot i is looked at next.
+                    i--;
                 }
             }
 

@@ -49,7 +49,7 @@ namespace CslaDBA.Actions
         else
         {
           // Code is generated only to learn the file path; unmarked items lose their project item
-          // by file name.
+          // by that path.
           RemoveProjectFile(TableCodeModel.GenerateEntityCode(table, DatabaseDescriptor));
           RemoveProjectFile(TableCodeModel.GenerateEntitySetCode(table, DatabaseDescriptor));
         }
@@ -123,10 +123,10 @@ namespace CslaDBA.Actions
     private void AddProjectFile(EntityCode code)
     {
       // The file is rewritten every run; it is added to the project only when no item with that
-      // file name exists anywhere in the solution.
+      // path exists in the solution.
       code.Write();
       EnvDTE.DTE dte = GetService<DTE>(true);
-      ProjectItem resourceProjectItem = dte.Solution.FindProjectItem(Path.GetFileName(code.FilePath));      
+      ProjectItem resourceProjectItem = dte.Solution.FindProjectItem(code.FilePath);      
       if (resourceProjectItem == null)
         _project.ProjectItems.AddFromFile(code.FilePath);
     }
@@ -134,7 +134,7 @@ namespace CslaDBA.Actions
     private void RemoveProjectFile(EntityCode code)
     {
       EnvDTE.DTE dte = GetService<DTE>(true);
-      ProjectItem resourceProjectItem = dte.Solution.FindProjectItem(Path.GetFileName(code.FilePath));
+      ProjectItem resourceProjectItem = dte.Solution.FindProjectItem(code.FilePath);
       if (resourceProjectItem != null)
         resourceProjectItem.Remove();
     }

@@ -88,9 +88,9 @@ namespace CslaDBA.Actions
             code.Write();
 
             DTE service = (DTE)GetService<DTE>(true);
-            // Project items are matched by file name alone across the whole solution, so an
-            // equally named file in another project stops this one from being added.
-            ProjectItem _projectItem = service.Solution.FindProjectItem(Path.GetFileName(code.FilePath));
+            // Project items are matched by full path, so an equally named file in another
+            // project does not stop this one from being added.
+            ProjectItem _projectItem = service.Solution.FindProjectItem(code.FilePath);
             if (_projectItem == null)
                 this._project.ProjectItems.AddFromFile(code.FilePath);
         }
@@ -98,7 +98,7 @@ namespace CslaDBA.Actions
         private void RemoveProjectFile(EntityCode code)
         {
             DTE service = (DTE)GetService<DTE>(true);
-            ProjectItem _projectItem = service.Solution.FindProjectItem(Path.GetFileName(code.FilePath));
+            ProjectItem _projectItem = service.Solution.FindProjectItem(code.FilePath);
             if (_projectItem != null)
                 _projectItem.Remove();
         }

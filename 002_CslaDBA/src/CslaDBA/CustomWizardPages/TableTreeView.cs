@@ -459,6 +459,7 @@ namespace CslaDBA.CustomWizardPages
                 else if (!_mnuItem.Checked)
                 {
                     table.IncludeInModel = true;
+                    _tableNode.Nodes.Clear();
                     AppendCodeNodes(_tableNode, table);
                     this.AppendColumnNodes(_tableNode, table);
                     _mnuItem.Checked = true;
@@ -547,9 +548,8 @@ namespace CslaDBA.CustomWizardPages
 
         public void OnSqlCommandDeleted(SQLCommandViewEventArgs<SqlCommandDescriptor> eventArgs)
         {
-            // Removes the first node anywhere in the tree whose Name equals the command's entity
-            // name, which may also be a table or view of the same name.
-            TreeNode node = GetNodeByName(eventArgs.Data.EntityName);
+            // Removes the node of the command's entity name from the "SQL Command" folder.
+            TreeNode node = GetNodeByName("SQL Command").Nodes[eventArgs.Data.EntityName];
             if (node != null)
                 node.Remove();
         }

@@ -24,6 +24,10 @@ namespace CslaDBA.ValueProviders {
 					config = dte.Solution.FindProjectItem("Web.config");
 				else
 					config = dte.Solution.FindProjectItem("App.config");
+				if (config == null) {
+					newValue = null;
+					return false;
+				}
 				// Maps the project's config file so it can be opened as an exe configuration
 				// instead of the host's own.
 				ExeConfigurationFileMap erp = new ExeConfigurationFileMap();

@@ -35,6 +35,9 @@ namespace CallaRel.EnterpriseLibraryGuidance.Actions
             // The solution must be saved under the new name before the old file is deleted, or its
             // content would be lost.
             dte.Solution.SaveAs(newSlnFullName);
+            // Under its own name the solution is only saved; its files stay.
+            if (string.Equals(Path.GetFullPath(newSlnFullName), Path.GetFullPath(slnPath), System.StringComparison.OrdinalIgnoreCase))
+                return;
             File.Delete(slnPath);
 
             // clean up any .suo files.
