@@ -92,7 +92,7 @@ namespace CslaDBA.Tests.Database
 			return _model = db;
 		}
 
-		public static void Execute(string sql)
+		internal static void Execute(string sql)
 		{
 			using (SqlConnection connection = new SqlConnection(ConnectionString))
 			{
@@ -101,7 +101,7 @@ namespace CslaDBA.Tests.Database
 			}
 		}
 
-		public static void Register(DatabaseDescriptor db, Type entity)
+		internal static void Register(DatabaseDescriptor db, Type entity)
 		{
 			FieldInfo cache = typeof(EntitySqlAdapter).GetField("_metaDataCache", BindingFlags.NonPublic | BindingFlags.Static);
 			if (cache.GetValue(null) == null)
