@@ -263,8 +263,9 @@ namespace CslaDBA {
 					string foreignKeyTableName = foreignKeyRow["FKTABLE_SCHEMA"].ToString() + "." + foreignKeyRow["FKTABLE_NAME"].ToString();
 					string foreignKeyColumnName = foreignKeyRow["FKCOLUMN_NAME"].ToString();
 					DataTable dataTable = this.Tables[foreignKeyTableName];
+					string primaryKeyTableName = foreignKeyRow["PKTABLE_SCHEMA"].ToString() + "." + foreignKeyRow["PKTABLE_NAME"].ToString();
 					// A key between tables that are not both in the set is skipped one row at a time.
-					if(dataTable == null || this.Tables[foreignKeyRow["PKTABLE_SCHEMA"].ToString() + "." + foreignKeyRow["PKTABLE_NAME"].ToString()] == null) {
+					if(dataTable == null || this.Tables[primaryKeyTableName] == null) {
 						foreignKeyTableSet.Tables["ForeignKeyInfo"].Rows.RemoveAt(i);
 						i--;
 						continue;
@@ -272,7 +273,6 @@ namespace CslaDBA {
 					foreignColumnArrayList.Add(dataTable.Columns[foreignKeyColumnName]);
 					foreignTableColumnArrayList.Add(dataTable.Columns[foreignKeyColumnName]);
 
-					string primaryKeyTableName = foreignKeyRow["PKTABLE_SCHEMA"].ToString() + "." + foreignKeyRow["PKTABLE_NAME"].ToString();
 					string primaryKeyColumnName = foreignKeyRow["PKCOLUMN_NAME"].ToString();
 					string primaryKeyTableContraintName = foreignKeyRow["PK_NAME"].ToString();
 					DataTable foreignKeyDataTable = this.Tables[primaryKeyTableName];
