@@ -527,14 +527,14 @@ namespace CslaDBA
 			}
 		}
 
-		public void Process(DatabaseDescriptorVisitor vistior)
+		public void Process(DatabaseDescriptorVisitor visitor)
 		{
-			this.ProcessTables(vistior);
-			this.ProcessTableColumns(vistior);
-			this.ProcessSqlCmds(vistior);
-			this.ProcessSqlCmdColumns(vistior);
-			this.ProcessSprocs(vistior);
-			this.ProcessSprocsColumns(vistior);
+			this.ProcessTables(visitor);
+			this.ProcessTableColumns(visitor);
+			this.ProcessSqlCmds(visitor);
+			this.ProcessSqlCmdColumns(visitor);
+			this.ProcessSprocs(visitor);
+			this.ProcessSprocsColumns(visitor);
 		}
 
 
