@@ -12,7 +12,7 @@ namespace CslaDBA
 		public CodeDomProvider _provider;
 		private string _filePath;
 		private string _nameSpace;
-		private StringCollection _importedNamspaces;
+		private StringCollection _importedNamespaces;
 
 		public EntityCode()
 		{}
@@ -35,7 +35,7 @@ namespace CslaDBA
 			_type.IsPartial = partial;
 			_provider = provider;
 			_nameSpace = nameSpace;
-			_importedNamspaces = importedNamespaces;
+			_importedNamespaces = importedNamespaces;
 		}
 
 		public string Generate()
@@ -44,7 +44,7 @@ namespace CslaDBA
 			CodeNamespace ns = new CodeNamespace();
 			ns.Name = _nameSpace;
 			ns.Types.Add(_type);
-			foreach (string nsName in _importedNamspaces)
+			foreach (string nsName in _importedNamespaces)
 				ns.Imports.Add(new CodeNamespaceImport(nsName));
 			unit.Namespaces.Add(ns);
 
