@@ -13,23 +13,23 @@ namespace CslaDBA
 		/// </summary>
 		public ProgressEventArgs(int step, int start, int end, string message)
 		{
-			this.progessStart = start;
+			this.progressStart = start;
 			this.progressStep = step;
-			this.pogressEnd = end;
+			this.progressEnd = end;
 			this.progressMessage = message;
 		}
-		private int progessStart;
+		private int progressStart;
 		public int ProgessStart
 		{
-			get{ return this.progessStart; }
-			set{ this.progessStart = value; }
+			get{ return this.progressStart; }
+			set{ this.progressStart = value; }
 
 		}
-		private int pogressEnd;
+		private int progressEnd;
 		public int PogressEnd
 		{
-			get{ return this.pogressEnd; }
-			set{ this.pogressEnd = value; }
+			get{ return this.progressEnd; }
+			set{ this.progressEnd = value; }
 		}
 		private int progressStep;
 		public int ProgressStep
