@@ -76,13 +76,13 @@ namespace CslaDBA
         /// </summary>
         public int NumInModel {
             get {
-                int numInMode = 0;
+                int numInModel = 0;
                 foreach(TableDescriptor td in InnerList)    {
                     if( td.IncludeInModel)    {
-                        numInMode++;
+                        numInModel++;
                     }
                 }
-                return numInMode;
+                return numInModel;
             }
         }
     }
