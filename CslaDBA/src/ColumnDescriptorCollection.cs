@@ -47,9 +47,9 @@ namespace CslaDBA {
 
 			// Names match case-insensitively and the first entry wins. Returns null when no column
 			// matches.
-			foreach ( ColumnDescriptor table in InnerList ) {
-				if ( string.Compare( table.Name, name, true ) == 0 ) {
-					return table;
+			foreach ( ColumnDescriptor column in InnerList ) {
+				if ( string.Compare( column.Name, name, true ) == 0 ) {
+					return column;
 				}
 			}
 			
@@ -58,11 +58,11 @@ namespace CslaDBA {
 
 		public ColumnDescriptor FindByEntityPropertyName( string mappingName ) {
 
-			foreach ( ColumnDescriptor table in InnerList ) {
+			foreach ( ColumnDescriptor column in InnerList ) {
 				// Same rule as FindByName. A null mappingName matches the first column whose
 				// EntityPropertyName is null.
-				if ( string.Compare( table.EntityPropertyName, mappingName, true ) == 0 ) {
-					return table;
+				if ( string.Compare( column.EntityPropertyName, mappingName, true ) == 0 ) {
+					return column;
 				}
 			}
 			
