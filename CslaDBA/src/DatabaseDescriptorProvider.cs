@@ -1059,7 +1059,7 @@ namespace CslaDBA
           // A size of 0, -1, 32767 or Int32.MaxValue is treated as unbounded. nvarchar, varchar
           // and varbinary get "(max)". The other types in that case get no size. Any other size is
           // appended to a type that carries one, so "varchar" with size 20 becomes "varchar(20)".
-          if (colDescr.Size == 0 || colDescr.Size == -1 || colDescr.Size == 32767 || colDescr.Size == int.MaxValue)
+          if (colDescr.Size == 0 || colDescr.Size == -1 || colDescr.Size == Int16.MaxValue || colDescr.Size == int.MaxValue)
           {
             if (colDescr.SqlTypeDeclaration == "nvarchar" || colDescr.SqlTypeDeclaration == "varchar" || colDescr.SqlTypeDeclaration == "varbinary")
             {
