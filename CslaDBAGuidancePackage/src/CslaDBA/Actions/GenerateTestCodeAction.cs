@@ -26,7 +26,7 @@ namespace CslaDBA.Actions
         
         public override void Execute()
         {
-            DTE service = (DTE)GetService<DTE>(true);
+            DTE service = GetService<DTE>(true);
             this._project = DteHelper.GetSelectedProject(service);
 
             // With no selected project in the IDE there is nowhere to put files, so nothing is
@@ -51,7 +51,7 @@ namespace CslaDBA.Actions
             {
                 if (item.Key.ToString() == "DatabaseDescriptor")
                 {
-                    dbd = (DatabaseDescriptor)DatabaseDescriptor.Load(item.Value as byte[]);
+                    dbd = DatabaseDescriptor.Load(item.Value as byte[]);
                     break;
                 }
             }
@@ -87,7 +87,7 @@ namespace CslaDBA.Actions
         {
             code.Write();
 
-            DTE service = (DTE)GetService<DTE>(true);
+            DTE service = GetService<DTE>(true);
             // Project items are matched by full path, so an equally named file in another
             // project does not stop this one from being added.
             ProjectItem _projectItem = service.Solution.FindProjectItem(code.FilePath);
@@ -97,7 +97,7 @@ namespace CslaDBA.Actions
 
         private void RemoveProjectFile(EntityCode code)
         {
-            DTE service = (DTE)GetService<DTE>(true);
+            DTE service = GetService<DTE>(true);
             ProjectItem _projectItem = service.Solution.FindProjectItem(code.FilePath);
             if (_projectItem != null)
                 _projectItem.Remove();
