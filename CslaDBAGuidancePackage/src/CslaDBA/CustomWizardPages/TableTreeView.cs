@@ -203,7 +203,7 @@ namespace CslaDBA.CustomWizardPages
             _mnuInclude.Click += new EventHandler(OnAfterContexMenuItemCheck);
             // The menu item keeps its tree node in Tag so the click handler can rebuild that
             // node's children.
-            _mnuInclude.Tag = (BaseTreeNode)_tNode;
+            _mnuInclude.Tag = _tNode;
 
             _ctxMnu.MenuItems.Add(_mnuInclude);
 
@@ -228,7 +228,7 @@ namespace CslaDBA.CustomWizardPages
             _mnuInclude.Text = "Include";
             _mnuInclude.Checked = table.IncludeInModel;
             _mnuInclude.Click += new EventHandler(OnAfterContexMenuItemCheck);
-            _mnuInclude.Tag = (BaseTreeNode)_tNode;
+            _mnuInclude.Tag = _tNode;
 
             _ctxMnu.MenuItems.Add(_mnuInclude);
 
@@ -256,7 +256,7 @@ namespace CslaDBA.CustomWizardPages
             _mnuInclude.Text = "Include";
             _mnuInclude.Checked = table.IncludeInModel;
             _mnuInclude.Click += new EventHandler(OnAfterContexMenuItemCheck);
-            _mnuInclude.Tag = (BaseTreeNode)_tNode;
+            _mnuInclude.Tag = _tNode;
 
             _ctxMnu.MenuItems.Add(_mnuInclude);
 
@@ -281,7 +281,7 @@ namespace CslaDBA.CustomWizardPages
             _mnuInclude.Text = "Include";
             _mnuInclude.Checked = sproc.IncludeInModel;
             _mnuInclude.Click += new EventHandler(OnAfterContexMenuItemCheck);
-            _mnuInclude.Tag = (BaseTreeNode)_sprocNode;
+            _mnuInclude.Tag = _sprocNode;
 
             _ctxMnu.MenuItems.Add(_mnuInclude);
 
