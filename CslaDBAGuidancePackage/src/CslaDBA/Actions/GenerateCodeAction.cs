@@ -126,17 +126,17 @@ namespace CslaDBA.Actions
       // path exists in the solution.
       code.Write();
       EnvDTE.DTE dte = GetService<DTE>(true);
-      ProjectItem resourceProjectItem = dte.Solution.FindProjectItem(code.FilePath);      
-      if (resourceProjectItem == null)
+      ProjectItem projectItem = dte.Solution.FindProjectItem(code.FilePath);      
+      if (projectItem == null)
         _project.ProjectItems.AddFromFile(code.FilePath);
     }
 
     private void RemoveProjectFile(EntityCode code)
     {
       EnvDTE.DTE dte = GetService<DTE>(true);
-      ProjectItem resourceProjectItem = dte.Solution.FindProjectItem(code.FilePath);
-      if (resourceProjectItem != null)
-        resourceProjectItem.Remove();
+      ProjectItem projectItem = dte.Solution.FindProjectItem(code.FilePath);
+      if (projectItem != null)
+        projectItem.Remove();
     }
 
     public override void Undo()
