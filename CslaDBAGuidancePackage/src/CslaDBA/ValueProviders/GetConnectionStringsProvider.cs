@@ -30,18 +30,18 @@ namespace CslaDBA.ValueProviders {
 				}
 				// Maps the project's config file so it can be opened as an exe configuration
 				// instead of the host's own.
-				ExeConfigurationFileMap erp = new ExeConfigurationFileMap();
-				erp.ExeConfigFilename = config.get_FileNames(0);
-				System.Configuration.Configuration cfg = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(erp, ConfigurationUserLevel.None);
+				ExeConfigurationFileMap fileMap = new ExeConfigurationFileMap();
+				fileMap.ExeConfigFilename = config.get_FileNames(0);
+				System.Configuration.Configuration cfg = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 
 				// The result holds the connection strings themselves, not their names; with one
 				// entry or none, null and false are returned.
 				if (cfg.ConnectionStrings.ConnectionStrings.Count > 1) {
-					string[] names = new string[cfg.ConnectionStrings.ConnectionStrings.Count];
+					string[] connectionStrings = new string[cfg.ConnectionStrings.ConnectionStrings.Count];
 					for (int index = 0; index < cfg.ConnectionStrings.ConnectionStrings.Count; index++)
-						names[index] = cfg.ConnectionStrings.ConnectionStrings[index].ConnectionString;
+						connectionStrings[index] = cfg.ConnectionStrings.ConnectionStrings[index].ConnectionString;
 
-					newValue = names;
+					newValue = connectionStrings;
 					return true;
 				}
 			}
