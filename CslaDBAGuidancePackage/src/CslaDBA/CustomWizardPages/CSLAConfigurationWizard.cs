@@ -32,11 +32,11 @@ namespace CslaDBA.CustomWizardPages
 
             // The resource file is found by name, e.g. namespace "MyProject" looks for
             // "MyProject.resx".
-            ProjectItem projectItemProperties = solution.FindProjectItem(projectNamespace + ".resx");
+            ProjectItem resourceProjectItem = solution.FindProjectItem(projectNamespace + ".resx");
 
-            if (projectItemProperties != null)
+            if (resourceProjectItem != null)
             {
-                string fileName = projectItemProperties.get_FileNames(0);
+                string fileName = resourceProjectItem.get_FileNames(0);
                 ResXResourceReader reader = new ResXResourceReader(fileName);
 
                 IDictionaryEnumerator enumerator = reader.GetEnumerator();
