@@ -370,7 +370,7 @@ namespace CslaDBA
 
             System.Diagnostics.Debug.WriteLine("<-----ExecuteStatement");
         }
-        private static void ExecuteEntitySetByDbCommmand(IEntitySet entitySet, Database db, DbCommand cmd)
+        private static void ExecuteEntitySetByDbCommand(IEntitySet entitySet, Database db, DbCommand cmd)
         {
             int start = System.Environment.TickCount;
 
@@ -676,7 +676,7 @@ namespace CslaDBA
 					cmdSelect += cmdWhere;
 			}
 			cmd.CommandText = cmdSelect; 
-			ExecuteEntitySetByDbCommmand( entitySet, db, cmd );
+			ExecuteEntitySetByDbCommand( entitySet, db, cmd );
 		}
 		/// <summary>
 		/// Same paging batch as the SQL-string overload, but the rows come from the entity's table,
@@ -746,7 +746,7 @@ namespace CslaDBA
 			cmdFinal = cmdFinal + "SELECT " + cmdSelectNoRowNumber + " FROM " + tempTableName + " WHERE RowNumber > " + intLowerBound + " AND RowNumber < " + intUpperBound + " ORDER BY RowNumber";
 
 			cmd.CommandText = cmdFinal;
-			ExecuteEntitySetByDbCommmand( entitySet, db, cmd );
+			ExecuteEntitySetByDbCommand( entitySet, db, cmd );
 			entitySet.PageNumber = pageNumber;
 			entitySet.PageSize = pageSize;
 		}
