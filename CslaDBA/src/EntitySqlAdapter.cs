@@ -144,11 +144,11 @@ namespace CslaDBA
 			int start = System.Environment.TickCount;
 			foreach ( DataRow row in table.Rows )
 			{
-				IEntity obj = es.CreateEntity();
-				obj.EntityData = new EntityDTO(new Hashtable( row.Table.Columns.Count) );
-				obj.SqlCommand = es.SqlCommand;
-				Fill( obj.EntityData, row );
-				es.Add( obj );
+				IEntity entity = es.CreateEntity();
+				entity.EntityData = new EntityDTO(new Hashtable( row.Table.Columns.Count) );
+				entity.SqlCommand = es.SqlCommand;
+				Fill( entity.EntityData, row );
+				es.Add( entity );
 			}
 
 			// Masking the sign bit keeps the elapsed time non-negative when Environment.TickCount
