@@ -79,8 +79,7 @@ namespace CslaDBA
         {
             // Reads a public instance property by name through reflection. The name comes from the
             // column's EntityPropertyName.
-            object value = instance.GetType().InvokeMember(propertyName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty, null, instance, null);
-            return value;
+            return instance.GetType().InvokeMember(propertyName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty, null, instance, null);
         }
         private static string DelimitIdentifier(string name)
         {
@@ -1190,18 +1189,14 @@ namespace CslaDBA
 
 		public static IDataReader ExecuteReader( string commandText, string configurationConnectionString )
 		{
-			IDataReader reader = null;
-			reader = GetDatabase( configurationConnectionString ).ExecuteReader( CommandType.Text, commandText );
-			return reader;
+			return GetDatabase( configurationConnectionString ).ExecuteReader( CommandType.Text, commandText );
 		}
 
 		public static IDataReader GetAll( string tableName, string configurationConnectionString )
 		{
-			IDataReader reader = null;
 			// The table name is bracketed as a single identifier, so a schema-qualified name such
 			// as dbo.T becomes one name [dbo.T].
-			reader = GetDatabase( configurationConnectionString ).ExecuteReader( CommandType.Text, "select * from " + DelimitIdentifier( tableName ) );
-			return reader;
+			return GetDatabase( configurationConnectionString ).ExecuteReader( CommandType.Text, "select * from " + DelimitIdentifier( tableName ) );
 		}
 
 		public static object Delete( string tableName, string configurationConnectionString, params object[] idColumnNamesAndValues )
