@@ -100,7 +100,6 @@ namespace CslaDBA
 				return false;
 			else if(newValue is IComparable) 
 			{
-				Type t = originalValue.GetType();
 				return ((IComparable) newValue).CompareTo(originalValue) == 0;
 			}
 			else 
