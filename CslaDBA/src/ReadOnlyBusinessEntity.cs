@@ -184,8 +184,7 @@ namespace CslaDBA
 					return Convert.ToDateTime(o);
 			}
 			catch {
-				DateTime min = DateTime.MinValue;
-				return new DateTime(min.Ticks);
+				return new DateTime(DateTime.MinValue.Ticks);
 			}
 		}
 
