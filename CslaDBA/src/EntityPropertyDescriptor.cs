@@ -27,9 +27,9 @@ namespace CslaDBA
 		/// <summary>
 		/// Lets the accepted component type differ from the declaring type, e.g. a derived type.
 		/// </summary>
-		public EntityPropertyDescriptor(PropertyInfo pInfo, Type _componentType) :base(pInfo.Name, (Attribute[])pInfo.GetCustomAttributes(typeof(Attribute),true) ) {
+		public EntityPropertyDescriptor(PropertyInfo pInfo, Type componentType) :base(pInfo.Name, (Attribute[])pInfo.GetCustomAttributes(typeof(Attribute),true) ) {
 			this._pInfo = pInfo;
-			this._componentType = _componentType;
+			this._componentType = componentType;
 			this._originalPD = FindOrigPropertyDescriptor(this._pInfo);
 		}
 
