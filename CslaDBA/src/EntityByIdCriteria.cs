@@ -297,9 +297,9 @@ namespace CslaDBA
         {
         }
 
-        public void Fetch(IEntitySet entity)
+        public void Fetch(IEntitySet entitySet)
         {
-            EntitySqlAdapter.ExecuteEntitySetBySqlCommand(entity);
+            EntitySqlAdapter.ExecuteEntitySetBySqlCommand(entitySet);
         }
     }
 
@@ -317,9 +317,9 @@ namespace CslaDBA
 			this._pageSize = pageSize;
 		}
 
-		public void Fetch(IEntitySet entity)
+		public void Fetch(IEntitySet entitySet)
 		{
-			EntitySqlAdapter.ExecuteEntitySetBySqlCommand(entity, this._oderByColumn, this._pageNumber, this._pageSize);
+			EntitySqlAdapter.ExecuteEntitySetBySqlCommand(entitySet, this._oderByColumn, this._pageNumber, this._pageSize);
 		}
 		
 		string _oderByColumn;
@@ -339,9 +339,9 @@ namespace CslaDBA
             this._idColumnNamesAndValues = idColumnNamesAndValues;
         }
 
-        public void Fetch(IEntitySet entity)
+        public void Fetch(IEntitySet entitySet)
         {
-            EntitySqlAdapter.ExecuteSprocEntitySet(entity, this._idColumnNamesAndValues);
+            EntitySqlAdapter.ExecuteSprocEntitySet(entitySet, this._idColumnNamesAndValues);
         }
 
         object[] _idColumnNamesAndValues;
